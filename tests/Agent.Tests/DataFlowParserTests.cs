@@ -1,0 +1,38 @@
+using System.Linq;
+using BELLATIA.EC2.Windows.CloudWatch.DataFlowParser;
+using Xunit;
+
+namespace Agent.Tests
+{
+    public class DataFlowParserTests
+    {
+        [Fact]
+        public void GroupFeedingOneStepBecomesValidSteps()
+        {
+            Flow flow;
+            Assert.True(Parser.TryParseDataFlowDefinition("(A,B),C", out flow));
+            var steps = flow.Steps.Select(s => (s.SourceId ?? "-") + ">" + (s.TargetId ?? "-")).ToArray();
+            Assert.Equal(new[] { "->A", "->B", "A>C", "B>C", "C>-" }, steps);
+            Assert.Equal(ValidationStatus.Valid, flow.Validate());
+        }
+
+        [Fact]
+        public void LoopingFlowIsRejected()
+        {
+            Flow flow;
+            Assert.True(Parser.TryParseDataFlowDefinition("A,B,A", out flow));
+            Assert.Equal(ValidationStatus.ContainsLoop, flow.Validate());
+        }
+
+        [Theory]
+        [InlineData("(A,B")]
+        [InlineData("A,(B,(C))")]
+        [InlineData("A,,B")]
+        [InlineData("A,B$")]
+        public void MalformedFlowIsNotParsed(string definition)
+        {
+            Flow flow;
+            Assert.False(Parser.TryParseDataFlowDefinition(definition, out flow));
+        }
+    }
+}
