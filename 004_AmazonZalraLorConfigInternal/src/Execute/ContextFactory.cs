@@ -2,7 +2,7 @@ using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.ConsoleLogger;
 using Amazon.ZalraLor.Config.Impl;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Amazon.ZalraLor.Config.Internal.Execute
 {

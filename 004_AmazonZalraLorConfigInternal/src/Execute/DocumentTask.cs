@@ -14,7 +14,7 @@ using Amazon.ZalraLor.Config.Tools.Schedule;
 using Amazon.ZalraLor.Config.Tools.Util;
 using Amazon.EC2Messaging;
 using Amazon.SimpleSystemsManagement;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

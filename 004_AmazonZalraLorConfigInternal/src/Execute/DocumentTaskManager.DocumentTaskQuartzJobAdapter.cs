@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Amazon.ZalraLor.Config.Impl;
 using Quartz;
 using log4net;
@@ -12,7 +13,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
     {
         internal ILog Log = LogManager.GetLogger(typeof(DocumentTaskQuartzJobAdapter));
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             var documentId = string.Empty;
             DocumentsTaskManager documentTaskManager = null;
@@ -21,7 +22,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                 Guard.AgainstNull(context, "context");
                 // Quartz creates this job itself, so the manager is fetched from the service
                 // locator instead of being passed in.
-                documentTaskManager = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<DocumentsTaskManager>();
+                documentTaskManager = CommonServiceLocator.ServiceLocator.Current.GetInstance<DocumentsTaskManager>();
                 documentId = context.JobDetail.JobDataMap["DocumentId"].ToString();
                 
                 var documentTask = documentTaskManager.GetDocumentTask(documentId);
@@ -50,6 +51,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                     documentTaskManager.RemoveDocumentTask(documentId);
                 }
             }
+            return Task.CompletedTask;
         }
     }
 }

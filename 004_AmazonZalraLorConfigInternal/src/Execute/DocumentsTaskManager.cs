@@ -18,7 +18,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Constants = Amazon.ZalraLor.Config.Internal.Model.Constants;
 
 namespace Amazon.ZalraLor.Config.Internal.Execute
@@ -106,7 +106,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
         {
             this.log.DebugFormat("Starting workers");
             FileUtils.EnsureDirectoryExists(Constants.Instance.DocumentWorkers);
-            List<string> workers = this.documentRepository.ListDocuments(DocumentRepositoryType.Workers);
+            List<string> workers = this.documentRepository.ListDocuments(DocumentRepositoryType.Workers).ToList();
             foreach (var workerDocument in workers)
             {
                 this.log.DebugFormat("Starting worker: {0}", workerDocument);
@@ -235,7 +235,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                                             .Build();
 
                                     var trigger = Quartz.TriggerBuilder.Create().StartNow().Build();
-                                    taskSchedulerStore.QuartzScheduler.ScheduleJob(jobDetail, trigger);
+                                    taskSchedulerStore.QuartzScheduler.ScheduleJob(jobDetail, trigger).GetAwaiter().GetResult();
                                 }
 
                                 if (this.restartManager.RebootRequestCount > 0)

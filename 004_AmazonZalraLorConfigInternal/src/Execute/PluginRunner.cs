@@ -3,7 +3,7 @@ using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
 using Amazon.ZalraLor.Config.Internal.Load;
 using Amazon.ZalraLor.Config.Internal.Model;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using log4net;
 
 namespace Amazon.ZalraLor.Config.Internal.Execute

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Amazon.ZalraLor.Config.Contracts;
+using Amazon.ZalraLor.Config.Impl;
 using Amazon.ZalraLor.Config.Internal.Execute;
 using Amazon.ZalraLor.Config.Internal.Framework;
 using Amazon.ZalraLor.Config.Internal.Model;

@@ -51,11 +51,11 @@ namespace Amazon.ZalraLor.Config.Internal.Load
             var pluginFullPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pluginConfig.AssemblyPath);
 
             // TryExecute logs the exception and yields null when creation fails.
-            retObj = executor.TryExecute(() =>
+            retObj = executor.TryExecute<object>(() =>
             {
                 return appDomain.CreateInstanceFromAndUnwrap(pluginFullPath, pluginConfig.PluginClass);
 
-            });
+            }, null);
 
             if (retObj == null)
             {

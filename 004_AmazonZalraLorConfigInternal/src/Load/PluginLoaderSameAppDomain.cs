@@ -25,7 +25,7 @@ namespace Amazon.ZalraLor.Config.Internal.Load
         {
             // Any exception from loading or creating the plugin is logged and turned into a null
             // result.
-            return executor.TryExecute(() =>
+            return executor.TryExecute<object>(() =>
             {
                 // LoadFrom loads the assembly into this domain, so it stays loaded for the life of
                 // the process.
@@ -55,7 +55,7 @@ namespace Amazon.ZalraLor.Config.Internal.Load
                 }
                 
                 return null;
-            });
+            }, null);
         }
 
         /// <summary>

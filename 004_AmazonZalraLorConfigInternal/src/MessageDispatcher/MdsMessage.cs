@@ -79,7 +79,7 @@ namespace Amazon.ZalraLor.Config.Internal.MessageDispatcher
                                  DocumentContent = ssmDocument,
                                  OverrideParameters = parameters
                              };
-            return commandDto.ToString();
+            return JsonConvert.SerializeObject(commandDto);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Amazon.ZalraLor.Config.Internal.Metadata
     /// </summary>
     internal class InstanceMetadata : IInstanceMetadata
     {
-        internal readonly Uri InstanceMetadataUriPrefix = new Uri("http://169.254.169.254/latest/");
+        internal readonly Uri InstanceMetadataUriPrefix = InstanceMetadataTokenProvider.MetadataBaseAddress;
         private readonly ILogger log = LogFactory.GetLogger(typeof(InstanceMetadata));
         /// <summary>
         /// Static, so one session token provider is shared by all instances.

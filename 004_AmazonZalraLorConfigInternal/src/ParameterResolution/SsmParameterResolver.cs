@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Amazon.ZalraLor.Config.Internal.ParameterResolution.Error;
+using Amazon.ZalraLor.Config.Internal.ParameterResolution.JsonTemplate;
 using Amazon.ZalraLor.Config.Internal.ParameterResolution.JsonTemplate.Error;
 using Amazon.ZalraLor.Config.Internal.ParameterResolution.JsonTemplate.JsonNet;
 using log4net;

@@ -64,6 +64,16 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
             return documentAndItsStatus.ContainsKey(documentId);
         }
 
+        /// <summary>
+        /// Checks that the document is in Store, where SubmitDocument takes it from.
+        /// </summary>
+        public void GetDocumentFromStore(string documentId)
+        {
+            var documentPath = GetDocumentPath(documentId, DocumentRepositoryType.Store);
+            if (!File.Exists(documentPath))
+                throw new FileNotFoundException("Document " + documentId + " is not in the store.", documentPath);
+        }
+
         public string GetDocumentPath(string documentId, DocumentRepositoryType documentRepositoryType)
         {
             Guard.AgainstEmptyOrWhiteSpace(documentId, "documentId");

@@ -1,9 +1,10 @@
 using System;
+using System.Threading.Tasks;
 using Amazon.ZalraLor.Config.ConsoleLogger;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Quartz;
 
 namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
@@ -24,7 +25,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
         /// Quartz creates a new adapter for each firing, so the task is found through the service
         /// locator by the id stored in the job data.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -55,6 +56,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
                                          ResultStandardOut = string.Format("Exception: {0}\n{1}", ex.Message, ex.StackTrace)
                                      };
             }
+            return Task.CompletedTask;
         }
     }
 }

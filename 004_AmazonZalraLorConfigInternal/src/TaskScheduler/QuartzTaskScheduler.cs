@@ -59,7 +59,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
             
             // The Quartz scheduler is started in the constructor, so jobs can fire as soon as they
             // are scheduled.
-            QuartzScheduler.Start();
+            QuartzScheduler.Start().GetAwaiter().GetResult();
             this.log = log;
             log.Debug("Started Quartz scheduler");
 
@@ -120,8 +120,8 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
 
                     if(QuartzScheduler != null && !QuartzScheduler.IsShutdown)
                     {
-                        QuartzScheduler.Clear();
-                        QuartzScheduler.Shutdown();
+                        QuartzScheduler.Clear().GetAwaiter().GetResult();
+                        QuartzScheduler.Shutdown().GetAwaiter().GetResult();
                     }
 
                     log.Debug("Clearing scheduled task dictionary");
@@ -199,7 +199,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
 
                         // The Quartz job is deleted only after RequestStop returns; if the stop
                         // throws, the job stays scheduled and the error is only logged.
-                        QuartzScheduler.DeleteJob(GetJobKey(taskId));
+                        QuartzScheduler.DeleteJob(GetJobKey(taskId)).GetAwaiter().GetResult();
                     }
                     catch (Exception ex)
                     {
@@ -273,7 +273,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
                 // The task is stored before the job is scheduled, so a job that fires at once can
                 // already find its task by id.
                 scheduledTasks[taskId] = task;
-                QuartzScheduler.ScheduleJob(job, trigger);
+                QuartzScheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
                 log.DebugFormat("Scheduled task {0}", friendlyName);
             }
 
@@ -295,7 +295,7 @@ namespace Amazon.ZalraLor.Config.Internal.TaskScheduler
             // Creates an in-memory scheduler, so jobs are not kept across restarts.
             directSchedulerFactory.CreateVolatileScheduler(threadPoolSize);
             log.DebugFormat("Quartz volatile scheduler created with {0} threads.", threadPoolSize);
-            var volatileScheduler = directSchedulerFactory.GetScheduler();
+            var volatileScheduler = directSchedulerFactory.GetScheduler().GetAwaiter().GetResult();
             return volatileScheduler;
         }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Unity;
 using Amazon.ZalraLor.Config.Contracts;
 

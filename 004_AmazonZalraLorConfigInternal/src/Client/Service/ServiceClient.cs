@@ -14,6 +14,7 @@ using Amazon.SimpleSystemsManagement;
 using Amazon.SimpleSystemsManagement.Model;
 using Amazon.Runtime;
 using log4net;
+using ConsoleTables;
 
 namespace Amazon.ZalraLor.Config.Internal.Client.Service
 {
@@ -45,6 +46,14 @@ namespace Amazon.ZalraLor.Config.Internal.Client.Service
         public ServiceClient()
         {
             Initialization.InitializeLevel1();
+        }
+
+        /// <summary>
+        /// Reports whether the messaging service answers for this instance.
+        /// </summary>
+        public void Ping()
+        {
+            log.InfoFormat("Messaging service reachable: {0}", Initialization.IsMdsReachable);
         }
 
         /// <summary>
