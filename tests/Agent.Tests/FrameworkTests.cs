@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Amazon.ZalraLor.Config.Contracts;
+using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Internal.Metadata;
+using Amazon.ZalraLor.Config.Internal.Model;
+using Amazon.ZalraLor.Config.Internal.ParameterResolution.Error;
+using Amazon.ZalraLor.Config.Internal.Plugins;
+using Amazon.ZalraLor.Config.Internal.Repository;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Agent.Tests
+{
+    [Collection("Agent settings")]
+    public class FrameworkTests
+    {
+        private const string Document = @"{
+  ""schemaVersion"": ""1.0"",
+  ""parameters"": {
+    ""greeting"": { ""type"": ""String"", ""default"": ""hello"" },
+    ""commands"": { ""type"": ""StringList"" }
+  },
+  ""runtimeConfig"": {
+    ""bellatia:runScript"": {
+      ""properties"": { ""text"": ""say {{ greeting }} now"", ""runCommand"": ""{{ commands }}"" }
+    }
+  }
+}";
+
+        private readonly string dataDirectory = AgentSettings.NewDataDirectory();
+
+        private static JToken Properties(DocumentDto document)
+        {
+            return JToken.FromObject(document.RuntimeConfig["bellatia:runScript"].Properties);
+        }
+
+        [Fact]
+        public void ParameterResolverFillsPlaceholdersFromValuesAndDefaults()
+        {
+            DocumentDto document;
+            DocumentDto.ParseFromString("resolved", Document,
+                new Dictionary<string, List<string>> { { "commands", new List<string> { "dir", "echo" } } }, out document);
+
+            Assert.Equal("say hello now", (string) Properties(document)["text"]);
+            Assert.Equal(new[] { "dir", "echo" }, Properties(document)["runCommand"].ToObject<string[]>());
+
+            // A list where a String parameter is expected is refused.
+            Assert.Throws<InvalidSsmMessageException>(() => DocumentDto.ParseFromString("refused", Document,
+                new Dictionary<string, List<string>> { { "greeting", new List<string> { "a", "b" } }, { "commands", new List<string> { "x" } } },
+                out document));
+        }
+
+        [Fact]
+        public void DocumentIsParsedAndValidatedAndOneWithoutSchemaVersionIsRefused()
+        {
+            DocumentDto document;
+            DocumentDto.ParseFromString("plain", "{\"schemaVersion\":\"1.2\",\"runtimeConfig\":{}}", null, out document);
+            Assert.Equal("plain", document.DocumentId);
+
+            Assert.Throws<JsonSerializationException>(() => DocumentDto.ParseFromString("nameless", "{\"runtimeConfig\":{}}", null, out document));
+            Assert.ThrowsAny<System.Exception>(() => DocumentDto.ParseFromString("future", "{\"schemaVersion\":\"9.9\"}", null, out document));
+        }
+
+        [Fact]
+        public void RepositoryTakesSubmittedDocumentFromTodoToCurrent()
+        {
+            var repository = new DocumentRepository();
+            repository.PersistDocument("doc1", "{\"schemaVersion\":\"1.0\",\"runtimeConfig\":{}}");
+            repository.SubmitDocument("doc1", true);
+            Assert.True(File.Exists(repository.GetDocumentPath("doc1", DocumentRepositoryType.Todo)));
+
+            Assert.Equal(new[] { "doc1" }, repository.GetNextDocumentsToRun());
+            Assert.True(File.Exists(repository.GetDocumentPath("doc1", DocumentRepositoryType.Current)));
+            Assert.False(File.Exists(repository.GetDocumentPath("doc1", DocumentRepositoryType.Todo)));
+        }
+
+        [Fact]
+        public void Ec2SPluginInstallsBundleZipGivenByLocalPath()
+        {
+            var zip = Path.Combine(dataDirectory, "bundle.zip");
+            using (var archive = ZipFile.Create(zip))
+            {
+                archive.BeginUpdate();
+                archive.Add(new StringDataSource("plugin content"), "readme.txt");
+                archive.CommitUpdate();
+            }
+            new BundleRepository();
+            var configuration = new JArray(new JObject
+            {
+                { "action", "Install" }, { "name", "TestBundle" }, { "version", "1.2.0" }, { "source", zip }
+            }).ToString();
+
+            var result = new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
+                new PluginArgs { PluginConfiguration = configuration });
+
+            Assert.True(ResultStatus.Success == result.Status, result.ResultStandardOut);
+            Assert.Equal("plugin content", File.ReadAllText(Path.Combine(Constants.Instance.BundlesDirectory, "TestBundle", "1.2.0", "readme.txt")));
+
+            // A name shorter than five characters fails validation.
+            configuration = configuration.Replace("TestBundle", "Tiny");
+            result = new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
+                new PluginArgs { PluginConfiguration = configuration });
+            Assert.Equal(ResultStatus.Failed, result.Status);
+        }
+
+        [Fact]
+        public void InstanceMetadataReadsInstanceIdFromMetadataService()
+        {
+            var port = AgentSettings.FreePort();
+            Directory.CreateDirectory(Path.Combine(dataDirectory, "server", "metadata", "meta-data"));
+            File.WriteAllText(Path.Combine(dataDirectory, "server", "metadata", "meta-data", "instance-id"), "i-0feedbeef");
+            AgentSettings.Set("MetadataBaseAddress", string.Format("http://127.0.0.1:{0}/latest/", port));
+            AgentSettings.Set("OverrideInstanceId", null);
+            using (var server = new LocalServer.LocalServer(port, Path.Combine(dataDirectory, "server")))
+            {
+                server.Start();
+                var metadata = new InstanceMetadata();
+                Assert.Equal("i-0feedbeef", metadata.InstanceId);
+                Assert.ThrowsAny<System.Net.WebException>(() => metadata.GetMetadata("meta-data/instance-type"));
+            }
+        }
+
+        private class StringDataSource : IStaticDataSource
+        {
+            private readonly string text;
+
+            public StringDataSource(string text)
+            {
+                this.text = text;
+            }
+
+            public Stream GetSource()
+            {
+                return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
+            }
+        }
+    }
+}
