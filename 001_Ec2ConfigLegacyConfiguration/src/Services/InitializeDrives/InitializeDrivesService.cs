@@ -6,7 +6,8 @@ using System.IO;
 using System.Management;
 using Amazon.ZalraLor.Config.ConsoleLogger;
 using Ec2ConfigLibrary.Model;
-using Ec2ConfigLibrary.Utils.Util;
+using Ec2ConfigLibrary.Utils;
+using static Ec2ConfigLibrary.Utils.Util;
 
 namespace Ec2Config.LegacyConfiguration.Services.InitializeDrives
 {
