@@ -2,8 +2,6 @@ using System;
 using System.Management.Instrumentation;
 using Amazon.ZalraLor.Config.ConsoleLogger;
 
-[assembly: Instrumented(@"root\Ec2Config")]
-
 namespace Ec2Config.LegacyConfiguration
 {
     /// <summary>

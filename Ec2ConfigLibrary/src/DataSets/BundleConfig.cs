@@ -26,7 +26,7 @@ namespace Ec2ConfigLibrary.DataSets
             }
         }
 
-        public class GeneralSettingsRow : DataRow
+        public class GeneralSettingsRow : TypedRow
         {
             internal GeneralSettingsRow(DataRowBuilder builder) : base(builder)
             {
@@ -37,7 +37,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public bool AutoResponse
             {
-                get { return (bool) this["AutoResponse"]; }
+                get { return Field<bool>("AutoResponse"); }
             }
 
             /// <summary>
@@ -45,7 +45,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public bool AutoSysprep
             {
-                get { return (bool) this["AutoSysprep"]; }
+                get { return Field<bool>("AutoSysprep"); }
             }
 
             /// <summary>
@@ -53,7 +53,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public bool SetPasswordAfterSysprep
             {
-                get { return (bool) this["SetPasswordAfterSysprep"]; }
+                get { return Field<bool>("SetPasswordAfterSysprep"); }
             }
 
             /// <summary>
@@ -61,7 +61,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public string SysprepFolder
             {
-                get { return (string) this["SysprepFolder"]; }
+                get { return Field<string>("SysprepFolder"); }
             }
         }
     }

@@ -34,7 +34,7 @@ namespace Ec2ConfigLibrary.DataSets
             }
         }
 
-        public class PluginRow : DataRow
+        public class PluginRow : TypedRow
         {
             internal PluginRow(DataRowBuilder builder) : base(builder)
             {
@@ -42,13 +42,13 @@ namespace Ec2ConfigLibrary.DataSets
 
             public string Name
             {
-                get { return (string) this["Name"]; }
+                get { return Field<string>("Name"); }
                 set { this["Name"] = value; }
             }
 
             public string State
             {
-                get { return (string) this["State"]; }
+                get { return Field<string>("State"); }
                 set { this["State"] = value; }
             }
         }
@@ -65,7 +65,7 @@ namespace Ec2ConfigLibrary.DataSets
             }
         }
 
-        public class GlobalSettingsRow : DataRow
+        public class GlobalSettingsRow : TypedRow
         {
             internal GlobalSettingsRow(DataRowBuilder builder) : base(builder)
             {
@@ -73,27 +73,27 @@ namespace Ec2ConfigLibrary.DataSets
 
             public bool ManageShutdown
             {
-                get { return (bool) this["ManageShutdown"]; }
+                get { return Field<bool>("ManageShutdown"); }
             }
 
             public bool SetDnsSuffixList
             {
-                get { return (bool) this["SetDnsSuffixList"]; }
+                get { return Field<bool>("SetDnsSuffixList"); }
             }
 
             public bool WaitForMetaDataAvailable
             {
-                get { return (bool) this["WaitForMetaDataAvailable"]; }
+                get { return Field<bool>("WaitForMetaDataAvailable"); }
             }
 
             public bool ShouldAddRoutes
             {
-                get { return (bool) this["ShouldAddRoutes"]; }
+                get { return Field<bool>("ShouldAddRoutes"); }
             }
 
             public bool RemoveCredentialsfromSysprepOnStartup
             {
-                get { return (bool) this["RemoveCredentialsfromSysprepOnStartup"]; }
+                get { return Field<bool>("RemoveCredentialsfromSysprepOnStartup"); }
             }
         }
     }

@@ -28,7 +28,7 @@ namespace Ec2ConfigLibrary.DataSets
             }
         }
 
-        public class EventRow : DataRow
+        public class EventRow : TypedRow
         {
             internal EventRow(DataRowBuilder builder) : base(builder)
             {
@@ -39,7 +39,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public string Category
             {
-                get { return (string) this["Category"]; }
+                get { return Field<string>("Category"); }
             }
 
             /// <summary>
@@ -47,12 +47,12 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public string ErrorType
             {
-                get { return (string) this["ErrorType"]; }
+                get { return Field<string>("ErrorType"); }
             }
 
             public uint NumEntries
             {
-                get { return (uint) this["NumEntries"]; }
+                get { return Field<uint>("NumEntries"); }
             }
 
             /// <summary>
@@ -60,7 +60,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public DateTime LastMessageTime
             {
-                get { return (DateTime) this["LastMessageTime"]; }
+                get { return Field<DateTime>("LastMessageTime"); }
                 set { this["LastMessageTime"] = value; }
             }
 
@@ -69,7 +69,7 @@ namespace Ec2ConfigLibrary.DataSets
             /// </summary>
             public string AppName
             {
-                get { return (string) this["AppName"]; }
+                get { return Field<string>("AppName"); }
             }
         }
     }

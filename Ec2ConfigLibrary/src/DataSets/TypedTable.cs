@@ -63,4 +63,22 @@ namespace Ec2ConfigLibrary.DataSets
             return GetEnumerator();
         }
     }
+
+    /// <summary>
+    /// A row whose missing values (an element absent from the XML file) read as the column's default.
+    /// </summary>
+    public abstract class TypedRow : DataRow
+    {
+        protected TypedRow(DataRowBuilder builder) : base(builder)
+        {
+        }
+
+        protected T Field<T>(string column)
+        {
+            object value = this[column];
+            if (value is DBNull)
+                value = Table.Columns[column].DefaultValue;
+            return value is DBNull ? default(T) : (T) value;
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using Amazon.ZalraLor.Config.ConsoleLogger;
@@ -36,6 +37,17 @@ namespace Ec2ConfigLibrary.Utils
                 return false;
             }
             dataSet.ReadXml(path);
+            foreach (DataTable table in dataSet.Tables)
+            {
+                foreach (DataRow row in table.Rows)
+                {
+                    foreach (DataColumn column in table.Columns)
+                    {
+                        if (row[column] is DBNull && !(column.DefaultValue is DBNull))
+                            row[column] = column.DefaultValue;
+                    }
+                }
+            }
             DataSetXmlFile.WriteToFileSafely(dataSet, path);
             return true;
         }

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Ec2Config.LegacyConfiguration;
+using Ec2Config.LegacyConfiguration.Services.EventLogs;
+using Ec2Config.LegacyConfiguration.Services.InitializeDrives;
+using Ec2Config.LegacyConfiguration.Services.SetPassword;
+using Ec2ConfigLibrary.DataSets;
+using Ec2ConfigLibrary.Ipc;
+using Ec2ConfigLibrary.Model;
+using Xunit;
+
+namespace Agent.Tests
+{
+    public class LegacyConfigurationTests
+    {
+        /// <summary>
+        /// Metadata entries served on the address in the tests' App.config; a missing entry gives 404.
+        /// </summary>
+        private static readonly Dictionary<string, string> Metadata = new Dictionary<string, string>();
+        private static readonly string TempDir = Path.Combine(Path.GetTempPath(), "agent-tests-001-" + Process.GetCurrentProcess().Id);
+
+        static LegacyConfigurationTests()
+        {
+            Directory.CreateDirectory(Path.Combine(TempDir, "Settings"));
+            Directory.CreateDirectory(Path.Combine(TempDir, "eventlog"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TempDir, "registry"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(TempDir, "eventlog"));
+
+            var listener = new HttpListener();
+            listener.Prefixes.Add(InstanceMetadataTokenProvider.MetadataBaseAddress.ToString());
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    string path = context.Request.Url.AbsolutePath.Substring(InstanceMetadataTokenProvider.MetadataBaseAddress.AbsolutePath.Length);
+                    string value;
+                    lock (Metadata)
+                        Metadata.TryGetValue(path, out value);
+                    context.Response.StatusCode = value == null ? 404 : 200;
+                    byte[] body = Encoding.UTF8.GetBytes(value ?? string.Empty);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static void SetMetadata(string path, string value)
+        {
+            lock (Metadata)
+                Metadata[path] = value;
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Public | (target is Type ? BindingFlags.Static : BindingFlags.Instance);
+            return type.GetMethod(method, flags).Invoke(target is Type ? null : target, args);
+        }
+
+        private static LegacyConfigurator NewConfigurator()
+        {
+            var configurator = new LegacyConfigurator();
+            ConfigConstants.InstallDirectory = TempDir;
+            return configurator;
+        }
+
+        [Fact]
+        public void PluginStatesAreReadFromAndCommittedToConfigXml()
+        {
+            File.WriteAllText(Path.Combine(TempDir, "Settings", "config.xml"),
+                "<Ec2ConfigurationSettings><Plugin><Name>Ec2SetPassword</Name><State>Enabled</State></Plugin>" +
+                "<Plugin><Name>Ec2EventLog</Name><State>Disabled</State></Plugin>" +
+                "<GlobalSettings><ManageShutdown>false</ManageShutdown></GlobalSettings></Ec2ConfigurationSettings>");
+            LegacyConfigurator configurator = NewConfigurator();
+            Call(configurator, "ReadConfig");
+            var settings = (Ec2ConfigurationSettings) typeof(LegacyConfigurator)
+                .GetField("ec2ConfigurationSettings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
+            Assert.False(settings.GlobalSettings[0].ManageShutdown);
+            Assert.True(settings.GlobalSettings[0].WaitForMetaDataAvailable);
+            Assert.Null(settings.Plugin.FindByName("Ec2NoSuchPlugin"));
+
+            // Ec2SetPassword runs once: its default state Disabled is written back to config.xml.
+            Call(configurator, "RunPlugin", settings.Plugin.FindByName("Ec2SetPassword"), typeof(SetPasswordService));
+
+            var saved = new Ec2ConfigurationSettings();
+            saved.ReadXml(ConfigConstants.ConfigFile);
+            Assert.Equal(ConfigConstants.Disabled, saved.Plugin.FindByName("Ec2SetPassword").State);
+            Assert.Equal(ConfigConstants.Disabled, saved.Plugin.FindByName("Ec2EventLog").State);
+            Assert.False(File.Exists(ConfigConstants.ConfigFile + ".tmp"));
+        }
+
+        [Fact]
+        public void IpcRequestsAreQueuedAndCompletedByTakeActionOnQueue()
+        {
+            SetMetadata("meta-data/instance-action", "none");
+            LegacyConfigurator configurator = NewConfigurator();
+            var ipc = new Ec2ConfigIpc();
+            ipc.OnActionRequest += (OnActionRequestDelegate) Delegate.CreateDelegate(typeof(OnActionRequestDelegate), configurator,
+                typeof(LegacyConfigurator).GetMethod("m_RemoteSingleton_OnActionRequest", BindingFlags.NonPublic | BindingFlags.Instance));
+
+            IpcActionResult poll = ipc.RequestAction(IpcActionRequest.Poll);
+            IpcActionResult reboot = ipc.RequestAction(IpcActionRequest.Reboot);
+            Assert.False(poll.IsComplete);
+            Assert.False(reboot.SignalHandle.WaitOne(0));
+
+            Call(configurator, "TakeActionOnQueue");
+
+            Assert.True(poll.IsComplete);
+            Assert.Equal(IpcActionResultCode.Success, poll.ResultCode);
+            Assert.Equal("Polling complete.", poll.Message);
+            Assert.True(reboot.SignalHandle.WaitOne(0));
+            Assert.Equal("Reboot initiated.", reboot.Message);
+        }
+
+        [Fact]
+        public void IpcRequestWithoutHandlerCompletesAtOnce()
+        {
+            IpcActionResult result = new Ec2ConfigIpc().RequestAction(IpcActionRequest.Shutdown);
+            Assert.True(result.IsComplete);
+            Assert.Equal(IpcActionResultCode.Unknown, result.ResultCode);
+        }
+
+        [Fact]
+        public void InitializeDrivesSettingsComeFromUserDataThenSettingsFile()
+        {
+            var service = new InitializeDrivesService();
+            var settingsFile = (string) typeof(InitializeDrivesService)
+                .GetField("SettingsFilePath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
+            try
+            {
+                Assert.Equal(InitializeDrivesSettings.GetDefaultSettings(), Call(service, "GetSettings"));
+
+                File.WriteAllText(settingsFile, "<InitializeDrivesSettings><SettingsGroup>FormatWithTRIM</SettingsGroup></InitializeDrivesSettings>");
+                Assert.Equal(SettingsGroupDeserializer.GetFormatWithTrimGroupSettings(), Call(service, "GetSettings"));
+
+                // A bad group in the file falls back to the defaults.
+                File.WriteAllText(settingsFile, "<InitializeDrivesSettings><SettingsGroup>Other</SettingsGroup></InitializeDrivesSettings>");
+                Assert.Equal(InitializeDrivesSettings.GetDefaultSettings(), Call(service, "GetSettings"));
+
+                // User data wins over the file.
+                File.WriteAllText(settingsFile, "<InitializeDrivesSettings><SettingsGroup>FormatWithTRIM</SettingsGroup></InitializeDrivesSettings>");
+                SetMetadata("user-data", "<script>echo hi</script>\n<InitializeDrivesSettings><SettingsGroup>DisableInitializeDrives</SettingsGroup></InitializeDrivesSettings>");
+                Assert.Equal(SettingsGroupDeserializer.GetDisableInitializeDrivesGroupSettings(), Call(service, "GetSettings"));
+            }
+            finally
+            {
+                File.Delete(settingsFile);
+            }
+        }
+
+        [Fact]
+        public void EventLogFilterMatchesTypeSourceAndTime()
+        {
+            const string log = "AgentTestLog";
+            if (!EventLog.SourceExists("AgentTestSource"))
+                EventLog.CreateEventSource("AgentTestSource", log);
+            if (!EventLog.SourceExists("OtherSource"))
+                EventLog.CreateEventSource("OtherSource", log);
+            DateTime start = DateTime.Now.AddSeconds(-2);
+            EventLog.WriteEntry("AgentTestSource", "disk failed", EventLogEntryType.Error);
+            EventLog.WriteEntry("AgentTestSource", "disk slow", EventLogEntryType.Warning);
+            EventLog.WriteEntry("OtherSource", "other failed", EventLogEntryType.Error);
+
+            var config = new EventLogConfig();
+            config.ReadXml(new StringReader("<EventLogConfig><Event><Category>" + log + "</Category><ErrorType>Error</ErrorType>" +
+                "<NumEntries>3</NumEntries><LastMessageTime>" + start.ToString("s") + "</LastMessageTime><AppName>AgentTestSource</AppName></Event>" +
+                "<Event><Category>" + log + "</Category><ErrorType>All</ErrorType><LastMessageTime>" + DateTime.Now.AddHours(1).ToString("s") +
+                "</LastMessageTime></Event></EventLogConfig>"));
+            var errorsOfSource = new FilterParameter(config.Event[0]);
+            var future = new FilterParameter(config.Event[1]);
+
+            EventLogEntry[] entries = new EventLog(log).Entries.Cast<EventLogEntry>().ToArray();
+            Assert.Equal(new[] { "disk failed" }, entries.Where(errorsOfSource.ApplyFilter).Select(e => e.Message).ToArray());
+            Assert.DoesNotContain(entries, future.ApplyFilter);
+            Assert.Equal(3u, errorsOfSource.NumEntries);
+        }
+    }
+}
