@@ -57,9 +57,12 @@ namespace Ec2ConfigLibrary.Model
             get { return Path.Combine(ConfigFileDirectory, "EventLogConfig.xml"); }
         }
 
+        /// <summary>
+        /// Folder of the scripts the plug-ins write and run; created when missing.
+        /// </summary>
         public static string ScriptsDirectory
         {
-            get { return Path.Combine(InstallDirectory, "Scripts"); }
+            get { return Directory.CreateDirectory(Path.Combine(InstallDirectory, "Scripts")).FullName; }
         }
 
         /// <summary>
