@@ -120,9 +120,11 @@ namespace Fclp
                 }
                 else if (!option.Bind(match.Value))
                 {
-                    errors.Add(string.Format(CultureInfo.InvariantCulture,
-                        "Option '{0}' parse error: could not parse '{1}' as {2}.", match.Key, match.Value,
-                        option.ValueTypeName));
+                    errors.Add(match.Value == null
+                        ? string.Format(CultureInfo.InvariantCulture, "Option '{0}' requires a value.", match.Key)
+                        : string.Format(CultureInfo.InvariantCulture,
+                            "Option '{0}' parse error: could not parse '{1}' as {2}.", match.Key, match.Value,
+                            option.ValueTypeName));
                 }
             }
 
