@@ -359,6 +359,13 @@ namespace Amazon.ZalraLor.Config.Plugins.Common.Impl
 
                     EndDateTime = DateTime.UtcNow;
 
+                    // A timed WaitForExit returns before the asynchronous readers have seen the end of
+                    // the streams; the untimed one waits for them, so no output of an ended process is lost.
+                    if (process.HasExited)
+                    {
+                        process.WaitForExit();
+                    }
+
                     if (!standardOutputFull)
                     {
                         // Output is appended only while the total stays under 2000 characters. For
