@@ -7,6 +7,10 @@ using Ec2ConfigLibrary.InstanceMetadataService;
 using Ec2ConfigLibrary.Ipc;
 using Ec2ConfigLibrary.plugins;
 using Ec2ConfigLibrary.Services;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.ServiceProcess;
+using System.Threading;
 using System.Timers;
 
 namespace Ec2Config.LegacyConfiguration
@@ -16,4 +20,41 @@ namespace Ec2Config.LegacyConfiguration
     /// empty, and only the implementer knows how many values it expects.
     /// </summary>
     internal delegate void OnActionRequestDelegate(IpcActionRequest action, IpcActionResult resultObj, params object[] parameters);
+
+    /// <summary>
+    /// The Windows service: runs the boot configuration on its own thread and stops it with the service.
+    /// </summary>
+    public class Service : ServiceBase
+    {
+        LegacyConfigurator configurator;
+        Thread configurationThread;
+
+        public Service()
+        {
+            ServiceName = "Ec2Config";
+        }
+
+        static void Main()
+        {
+            ServiceBase.Run(new Service());
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            // The configurator reaches its own IPC server through a client channel. Registered here,
+            // before the server channel exists, so the runtime does not create a second channel of the
+            // same name for it (Mono's IPC channels clash then).
+            ChannelServices.RegisterChannel(new IpcClientChannel("ipcclient", new BinaryClientFormatterSinkProvider()), false);
+
+            configurator = new LegacyConfigurator();
+            configurationThread = new Thread(configurator.Go) { Name = "LegacyConfigurator", IsBackground = true };
+            configurationThread.Start();
+        }
+
+        protected override void OnStop()
+        {
+            configurator.InitiateStop();
+            configurationThread.Join(10000);
+        }
+    }
 }

@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 using System.Text;
 using System.Threading;
+using Amazon.ZalraLor.Config.ConsoleLogger;
 using Ec2Config.LegacyConfiguration;
 using Ec2Config.LegacyConfiguration.Services.EventLogs;
 using Ec2Config.LegacyConfiguration.Services.InitializeDrives;
@@ -14,6 +17,7 @@ using Ec2Config.LegacyConfiguration.Services.SetPassword;
 using Ec2ConfigLibrary.DataSets;
 using Ec2ConfigLibrary.Ipc;
 using Ec2ConfigLibrary.Model;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Agent.Tests
@@ -32,6 +36,9 @@ namespace Agent.Tests
             Directory.CreateDirectory(Path.Combine(TempDir, "eventlog"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TempDir, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(TempDir, "eventlog"));
+            Environment.SetEnvironmentVariable("ProgramFiles", TempDir);
+            // As the service host does: the client channel for the configurator's own IPC server.
+            ChannelServices.RegisterChannel(new IpcClientChannel("ipcclient", new BinaryClientFormatterSinkProvider()), false);
 
             var listener = new HttpListener();
             listener.Prefixes.Add(InstanceMetadataTokenProvider.MetadataBaseAddress.ToString());
@@ -183,6 +190,67 @@ namespace Agent.Tests
             Assert.Equal(new[] { "disk failed" }, entries.Where(errorsOfSource.ApplyFilter).Select(e => e.Message).ToArray());
             Assert.DoesNotContain(entries, future.ApplyFilter);
             Assert.Equal(3u, errorsOfSource.NumEntries);
+        }
+
+        [Fact]
+        public void GoRunsEnabledPluginsAndReportsWindowsIsReady()
+        {
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State", "ImageState", "IMAGE_STATE_COMPLETE");
+            File.WriteAllText(Path.Combine(TempDir, "Settings", "config.xml"),
+                "<Ec2ConfigurationSettings><Plugin><Name>Ec2SetPassword</Name><State>Disabled</State></Plugin>" +
+                "<Plugin><Name>Ec2SetENAConfig</Name><State>Enabled</State></Plugin><GlobalSettings>" +
+                "<WaitForMetaDataAvailable>false</WaitForMetaDataAvailable><ShouldAddRoutes>false</ShouldAddRoutes>" +
+                "<ManageShutdown>false</ManageShutdown></GlobalSettings></Ec2ConfigurationSettings>");
+            LogWriter.Instance().WriteToLog("Go test starts");
+            long logStart = new FileInfo(LogWriter.LogFilePath).Length;
+            var ready = new ManualResetEvent(false);
+            Action<bool> onReady = status => ready.Set();
+            ConfigConstants.ConfigurationComplete += onReady;
+            LegacyConfigurator configurator = NewConfigurator();
+            var go = new Thread(configurator.Go) { IsBackground = true };
+            go.Start();
+            try
+            {
+                Assert.True(ready.WaitOne(60000));
+            }
+            finally
+            {
+                ConfigConstants.ConfigurationComplete -= onReady;
+                configurator.InitiateStop();
+                go.Join(20000);
+            }
+
+            string log;
+            using (var stream = new FileStream(LogWriter.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Seek(logStart, SeekOrigin.Begin);
+                log = reader.ReadToEnd();
+            }
+            Assert.Contains("Plugin Ec2SetPassword is disabled.", log);
+            Assert.DoesNotContain("Loading plugin Ec2SetPassword", log);
+            Assert.Contains("Ec2SetENAConfig: Executing in the same thread", log);
+            Assert.Contains("Message: Windows is Ready to use", log);
+            Assert.False(go.IsAlive);
+        }
+
+        [Theory]
+        [InlineData("none", false, "")]
+        [InlineData("shutdown", false, "Shutdown")]
+        [InlineData("reboot,maintenance", false, "Reboot")]
+        [InlineData("shutdown,bundle-pending", true, "Sysprep")]
+        public void InstanceActionPollQueuesMatchingRequest(string instanceAction, bool autoSysprep, string expected)
+        {
+            File.WriteAllText(Path.Combine(TempDir, "Settings", "BundleConfig.xml"), "<BundleConfig><GeneralSettings><AutoResponse>true</AutoResponse>" +
+                "<AutoSysprep>" + autoSysprep.ToString().ToLowerInvariant() + "</AutoSysprep></GeneralSettings></BundleConfig>");
+            SetMetadata("meta-data/instance-action", instanceAction);
+            LegacyConfigurator configurator = NewConfigurator();
+
+            Call(configurator, "PollMetaDataAndSubmitAction");
+
+            var queue = (ThreadSafeQueue<IpcActionPairs>) typeof(LegacyConfigurator)
+                .GetField("threadSafeActionQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
+            Assert.Equal(expected, string.Join(",", queue.DequeueAll().Select(a => a.Request)));
         }
     }
 }
