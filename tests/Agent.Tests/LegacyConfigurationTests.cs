@@ -22,6 +22,11 @@ using Xunit;
 
 namespace Agent.Tests
 {
+    /// <summary>
+    /// In the collection of the tests that change app settings, so none changes the metadata address
+    /// while these run.
+    /// </summary>
+    [Collection("Agent settings")]
     public class LegacyConfigurationTests
     {
         /// <summary>
