@@ -149,7 +149,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                 {
                     // Output steps are skipped because output components are reached as the target
                     // of another step, which is queued below.
-                    if (step.StepType == StepType.DataOutput)
+                    if (step.StepType == StepType.End)
                     {
                         continue;
                     }
@@ -276,7 +276,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
         {
             foreach (var step in flow.Steps)
             {
-                if (step.StepType == StepType.DataInput)
+                if (step.StepType == StepType.Start)
                 {
                     ILogComponent component;
                     // The component is created only to read its Type and is then discarded; the
@@ -288,7 +288,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                         throw new ArgumentException("Please verify the workflow contains the appropriate input components");
                     }
                 }
-                else if (step.StepType == StepType.DataOutput)
+                else if (step.StepType == StepType.End)
                 {
                     ILogComponent component;
                     if (TryCreateAndConfigureComponent(step.SourceId, out component) &&
@@ -484,7 +484,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
             {
                 foreach (var step in flow.Steps)
                 {
-                    if (step.StepType == StepType.DataOutput)
+                    if (step.StepType == StepType.End)
                     {
                         continue;
                     }

@@ -6,7 +6,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
     /// <summary>
     /// CustomLogData contains timestamp and log message.
     /// </summary>
-    public class CustomLogData : ICloudWatchLogData
+    public class CustomLogData : ILogData
     {
         /// <summary>
         /// With this constructor AdditionalData stays null.

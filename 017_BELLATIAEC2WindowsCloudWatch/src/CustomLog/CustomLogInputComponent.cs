@@ -1,4 +1,3 @@
-using BELLATIA.EC2.Windows.CloudWatch.Configuration;
 using BELLATIA.EC2.Windows.CloudWatch.Interfaces;
 using BELLATIA.EC2.Windows.CloudWatch.Interfaces.Configuration;
 using BELLATIA.EC2.Windows.CloudWatch.Properties;

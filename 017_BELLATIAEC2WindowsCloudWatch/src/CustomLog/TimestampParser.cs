@@ -15,7 +15,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
             var styles = DateTimeStyles.AllowWhiteSpaces;
 
             // Styles are not mutually inclusive, otherwise we can simple do | styles |= TimeZoneKind.XXX
-            if (timezoneKind == TimeZoneKind.Local)
+            if (timezoneKind == TimeZoneKind.LOCAL)
                 styles |= DateTimeStyles.AssumeLocal;
             else if (timezoneKind == TimeZoneKind.UTC)
                 styles |= DateTimeStyles.AssumeUniversal;
