@@ -66,6 +66,7 @@ namespace Agent.Tests
         public void LogDebugging(string message, params object[] parameters) { Add("DEBUG", message, parameters); }
     }
 
+    [Collection("Agent settings")]
     public class CloudWatchTests
     {
         private class HostInfo : IHostInformation
