@@ -19,12 +19,18 @@ namespace Agent.Tests
         /// </summary>
         internal static void Set(string key, string value)
         {
-            var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null, null);
-            var configuration = (Configuration) system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system, null);
-            var settings = ((AppSettingsSection) configuration.GetSection("appSettings")).Settings;
-            settings.Remove(key);
-            if (value != null)
-                settings.Add(key, value);
+            // Repeated until read back: the configuration may be built twice when other tests first read it
+            // at the same time.
+            for (var attempt = 0; attempt < 50 && ConfigurationManager.AppSettings[key] != value; attempt++)
+            {
+                var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null, null);
+                var configuration = (Configuration) system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system, null);
+                var settings = ((AppSettingsSection) configuration.GetSection("appSettings")).Settings;
+                settings.Remove(key);
+                if (value != null)
+                    settings.Add(key, value);
+                System.Threading.Thread.Sleep(attempt);
+            }
         }
 
         internal static string NewDataDirectory()

@@ -26,7 +26,7 @@ namespace Amazon.ZalraLor.Config.Internal.Model
         /// <summary>
         /// Parameters that were specified in the SendCommand action. These can be merged with the configuration data to build the final application configuration. SSM specific.
         /// </summary>
-        [JsonProperty("parameters", Required = Required.Default)]
+        [JsonProperty("Parameters", Required = Required.Default)]
         public object OverrideParameters { get; set; }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace Amazon.ZalraLor.Config.Internal.Model
         [JsonProperty("documentName", Required = Required.Default)]
         public string DocumentName { get; set; }
 
-        [JsonProperty("documentContent", Required = Required.Default)]
+        [JsonProperty("DocumentContent", Required = Required.Default)]
         public object DocumentContent { get; set; }
 
         /// <summary>
