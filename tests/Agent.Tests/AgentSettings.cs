@@ -41,7 +41,6 @@ namespace Agent.Tests
             Set("OverrideInstanceId", "i-0123456789abcdef0");
             Set("OverrideInstanceRegion", "us-east-1");
             Environment.SetEnvironmentVariable("LOG_DIR", Path.Combine(folder, "Logs"));
-            Environment.SetEnvironmentVariable("BELLATIA_LOCAL_STORE", Path.Combine(folder, "store"));
             Constants.Instance.Init();
             return folder;
         }

@@ -16,7 +16,7 @@ using Xunit;
 namespace Agent.Tests
 {
     [Collection("Agent settings")]
-    public class FrameworkTests
+    public class FrameworkTests : System.IDisposable
     {
         private const string Document = @"{
   ""schemaVersion"": ""1.0"",
@@ -32,6 +32,11 @@ namespace Agent.Tests
 }";
 
         private readonly string dataDirectory = AgentSettings.NewDataDirectory();
+
+        public void Dispose()
+        {
+            Directory.Delete(dataDirectory, true);
+        }
 
         private static JToken Properties(DocumentDto document)
         {

@@ -60,6 +60,7 @@ namespace Agent.Tests
 
             // A topic no plugin takes is failed at the service.
             Assert.Equal("NoHandlerExists", File.ReadAllText(Path.Combine(messages, "failed", "msg-2.failure")));
+            Directory.Delete(data, true);
         }
     }
 }
