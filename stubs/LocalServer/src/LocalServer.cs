@@ -1,8 +1,8 @@
 // Stand-in for the instance metadata service and the messaging service: one HttpListener on 127.0.0.1 that
 // serves both from a folder.
 //   GET  /latest/<path>        the file <folder>/metadata/<path>; 404 when absent.
-//   PUT  /latest/api/token     a new session token; later requests may carry it in X-bellatia-ec2-metadata-token,
-//                              and a request with a token the server did not issue gets 401.
+//   PUT  /latest/api/token     a new session token; later requests may carry it in X-bellatia-ec2-metadata-token
+//                              (a token from an earlier server, cached by a client, is logged and accepted).
 //   POST / with X-Amz-Target   a messaging operation (the wire format of the messaging client's marshallers):
 //     <folder>/messages/<destination>/<state>/<message id>.json   a message in state pending, delivered,
 //                                                                 acknowledged, deleted or failed;
@@ -157,10 +157,7 @@ namespace LocalServer
             lock (lockObject)
                 known = given == null || tokens.Contains(given);
             if (!known)
-            {
-                Reply(response, 401, "text/plain", "Unauthorized");
-                return;
-            }
+                Console.WriteLine("  with a session token this server did not issue");
             var file = Path.GetFullPath(Path.Combine(Folder, "metadata", relativePath.Replace('/', Path.DirectorySeparatorChar)));
             if (!file.StartsWith(Path.Combine(Folder, "metadata"), StringComparison.Ordinal) || !File.Exists(file))
             {
