@@ -16,7 +16,7 @@ namespace Amazon.ZalraLor.Config.Main.CLI.Utils
         private const string EnvironmentVariable = "LOG_DIR";
         private const string Log4NetConfig = "ec2config-cli.log4net.config";
         private const string LogsDirectory = @"Logs";
-        private static readonly string AmazonEc2ConfigDirectory = Path.Combine("Amazon", "Ec2Config");
+        private const string AmazonEc2ConfigDirectory = @"Amazon\Ec2Config";
 
         public static void ConfigureLogging()
         {
