@@ -297,6 +297,8 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                     //block until all plugins complete.
                     BlockUntilComplete();
 
+                    // The saved result and state carry the overall status, which the CLI's result listing shows.
+                    DetermineOverallDocumentStatus();
                     SaveResults();
 
                     // A document counts as complete either because isComplete stayed true or

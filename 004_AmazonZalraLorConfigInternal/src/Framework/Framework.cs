@@ -1,14 +1,18 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
 using Amazon.ZalraLor.Config.Internal.Execute;
+using Amazon.ZalraLor.Config.Internal.MessageDispatcher;
+using Amazon.ZalraLor.Config.Internal.Plugins.GetDocument;
 using Amazon.ZalraLor.Config.Internal.Framework;
 using Amazon.ZalraLor.Config.Internal.Model;
 using Amazon.ZalraLor.Config.Internal.Repository;
 using Amazon.ZalraLor.Config.Internal.TaskScheduler;
 using Amazon.ZalraLor.Config.Internal.Unity;
+using CommonServiceLocator;
 using Microsoft.Practices.Unity;
 using TaskFactory = System.Threading.Tasks.TaskFactory;
 
@@ -44,13 +48,74 @@ namespace Amazon.ZalraLor.Config.Internal.Framework
         private IScheduledTaskStore taskSchedulerStore;
 
         /// <summary>
-        /// Forces a garbage collection before trimming the working set, so freed memory is not
-        /// paged back in.
+        /// Initializes logging and the container, starts the documents manager with its workers, the command
+        /// repository, the GetDocument plugin and the message dispatcher, then forces a garbage collection before
+        /// trimming the working set, so freed memory is not paged back in.
         /// </summary>
         public void Launch()
         {
+            lock (lockObject)
+            {
+                Initialization.Initialize();
+                log = LogFactory.GetLogger(typeof(Framework));
+                log.Info("Launching the plugin framework.");
+                bundleRepository = ServiceLocator.Current.GetInstance<IBundleRepository>();
+                documentRepository = ServiceLocator.Current.GetInstance<IDocumentRepository>();
+                commandRepository = ServiceLocator.Current.GetInstance<ICommandRepository>();
+                taskSchedulerStore = ServiceLocator.Current.GetInstance<IScheduledTaskStore>();
+                documentsTaskManager = ServiceLocator.Current.GetInstance<DocumentsTaskManager>();
+
+                FrameworkEvents.FirstBootConfigurationPassStarted();
+                documentsTaskManager.StartWorkers();
+                documentsTaskManager.Start();
+                System.Threading.Tasks.Task.Factory.StartNew(documentsTaskManager.SignalCloudWatchThatDocumentHasBeenSubmitted);
+                LaunchInstanceConfiguration();
+                LaunchMessageDispatcher();
+            }
             MachineUtils.MinimizeFootprint();
             MachineUtils.EmptyWorkingSet();
+        }
+
+        /// <summary>
+        /// Applies the GetDocument plugin, which schedules its own polls for the associated document. A file
+        /// created in the command folder runs it once more with the file's name as its configuration: the CLI's
+        /// ReapplyConfiguration.txt makes it submit the associated document again.
+        /// </summary>
+        private void LaunchInstanceConfiguration()
+        {
+            try
+            {
+                Initialization.InitializeInstanceConfiguration();
+                var getDocumentPlugin = ServiceLocator.Current.GetInstance<GetDocumentPlugin>();
+                var context = ServiceLocator.Current.GetInstance<IContextFactory>().GetApplyContext(getDocumentPlugin.FriendlyName);
+                getDocumentPlugin.Apply(context, new PluginArgs());
+                commandRepository.CommandRepositoryChanged += (sender, args) => context.Scheduler.ScheduleTask(null, getDocumentPlugin, context,
+                    new PluginArgs { PluginConfiguration = ((FileSystemEventArgs) args).Name });
+            }
+            catch (Exception ex)
+            {
+                log.Error("Failed to launch the instance configuration.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Starts dispatching messages when the messaging service is reachable; in offline mode (always
+        /// reachable) the dispatcher takes the command files of the commands folder instead.
+        /// </summary>
+        private void LaunchMessageDispatcher()
+        {
+            try
+            {
+                if (Initialization.IsMdsReachable)
+                {
+                    Initialization.InitializeMessageDispatcher();
+                    ServiceLocator.Current.GetInstance<MessageDispatcherPlugin>().Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error("Failed to launch the message dispatcher.", ex);
+            }
         }
 
         /// <summary>
