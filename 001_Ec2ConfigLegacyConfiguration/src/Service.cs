@@ -1,3 +1,5 @@
+using System;
+using Amazon.ZalraLor.Config.Internal.Framework;
 using Ec2.Plugin.Common;
 using Ec2Config.Ec2ConsoleLogger;
 using Ec2Config.LegacyConfiguration;
@@ -7,6 +9,7 @@ using Ec2ConfigLibrary.InstanceMetadataService;
 using Ec2ConfigLibrary.Ipc;
 using Ec2ConfigLibrary.plugins;
 using Ec2ConfigLibrary.Services;
+using Ec2ConfigLibrary.Utils;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.ServiceProcess;
@@ -22,12 +25,14 @@ namespace Ec2Config.LegacyConfiguration
     internal delegate void OnActionRequestDelegate(IpcActionRequest action, IpcActionResult resultObj, params object[] parameters);
 
     /// <summary>
-    /// The Windows service: runs the boot configuration on its own thread and stops it with the service.
+    /// The Windows service: runs the boot configuration on its own thread, launches the agent framework once the
+    /// after-ready plug-ins are done, and stops both with the service.
     /// </summary>
     public class Service : ServiceBase
     {
         LegacyConfigurator configurator;
         Thread configurationThread;
+        readonly IFramework framework = new Framework();
 
         public Service()
         {
@@ -49,10 +54,25 @@ namespace Ec2Config.LegacyConfiguration
             configurator = new LegacyConfigurator();
             configurationThread = new Thread(configurator.Go) { Name = "LegacyConfigurator", IsBackground = true };
             configurationThread.Start();
+            new Thread(LaunchFramework) { Name = "Framework", IsBackground = true }.Start();
+        }
+
+        void LaunchFramework()
+        {
+            EventManager.WindowsAfterReadyPluginsDone.WaitOne();
+            try
+            {
+                framework.Launch();
+            }
+            catch (Exception ex)
+            {
+                ExceptionHandlerHelper.CheckExceptionAndLog(ex, "Framework launch: ");
+            }
         }
 
         protected override void OnStop()
         {
+            framework.Shutdown();
             configurator.InitiateStop();
             configurationThread.Join(10000);
         }
