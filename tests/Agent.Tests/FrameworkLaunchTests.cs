@@ -124,7 +124,7 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void DocumentWithTwoStepsRunsAndKeepsItsResultAndUploadsItsLogs()
+        public void DocumentOfSeveralStepsRunsAndKeepsItsResultAndUploadsItsLogs()
         {
             InNewDomain(() =>
             {
@@ -144,14 +144,24 @@ namespace Agent.Tests
                 try
                 {
                     var install = new JArray(new JObject { { "action", "Install" }, { "name", "TestBundle" }, { "version", "1.2.0" }, { "source", zip } });
+                    // The CloudWatch plug-in is a program in the service's folder; it names the host from COMPUTERNAME.
+                    if (Environment.GetEnvironmentVariable("COMPUTERNAME") == null)
+                        Environment.SetEnvironmentVariable("COMPUTERNAME", "test-host");
+                    var cloudWatch = new JObject { { "EngineConfiguration", new JObject { { "PollInterval", "00:00:05" },
+                        { "Components", new JArray(new JObject { { "Id", "Files" }, { "FullName", "BELLATIA.EC2.Windows.CloudWatch.CustomLog.CustomLogInputComponent" },
+                            { "Parameters", new JObject { { "LogDirectoryPath", data }, { "TimestampFormat", "yyyy-MM-dd HH:mm:ss" }, { "Encoding", "UTF-8" }, { "Filter", "*.log" } } } },
+                            new JObject { { "Id", "Logs" }, { "FullName", "BELLATIA.EC2.Windows.CloudWatch.CloudWatchLogsOutput" },
+                            { "Parameters", new JObject { { "LogGroup", "app" }, { "LogStream", "{instance_id}" }, { "Region", "us-east-1" } } } }) },
+                        { "Flows", new JObject { { "Flows", new JArray("Files,Logs") } } } } } };
                     Submit("twoSteps", "{\"schemaVersion\":\"1.0\",\"runtimeConfig\":{\"bellatia:plugins\":{\"properties\":" + install +
-                                       "},\"test:sleep\":" + Sleep(0) + "}}");
+                                       "},\"test:sleep\":" + Sleep(0) + ",\"bellatia:cloudWatch\":{\"properties\":" + cloudWatch + "}}}");
 
                     var state = CompletedState("twoSteps");
                     Assert.Equal(ResultStatus.Success, state.Status);
                     var result = JObject.Parse(File.ReadAllText(state.LastResultFile));
                     Assert.Contains("Success", (string) result["runtimeConfig"]["bellatia:plugins"]["pluginResult"]);
                     Assert.Contains("slept", (string) result["runtimeConfig"]["test:sleep"]["pluginResult"]);
+                    Assert.Contains("configured successfully", (string) result["runtimeConfig"]["bellatia:cloudWatch"]["pluginResult"]);
                     Assert.True(Directory.Exists(Path.Combine(Constants.Instance.BundlesDirectory, "TestBundle", "1.2.0")));
                     Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "store", "s3", "agent-logs", "runs"), "stdout.txt", SearchOption.AllDirectories));
                 }

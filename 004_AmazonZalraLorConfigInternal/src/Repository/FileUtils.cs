@@ -263,8 +263,9 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
         /// <returns></returns>
         public static string[] GetFiles(string pluginDir)
         {
-            // Top level only. Subfolders of the plugin directory are not searched.
-            return Directory.GetFiles(pluginDir, "*.dll");
+            // Top level only. Subfolders of the plugin directory are not searched. Programs count too: the
+            // CloudWatch plug-in is one.
+            return Directory.GetFiles(pluginDir, "*.dll").Concat(Directory.GetFiles(pluginDir, "*.exe")).ToArray();
         }
 
         public static FileInfo[] GetFiles(DirectoryInfo directoryInfo, string extension)
