@@ -112,9 +112,9 @@ namespace Agent.Tests
             return true;
         }
 
-        private static DocumentStateDto CompletedState(string id)
+        private static DocumentStateDto CompletedState(string id, int seconds = 60)
         {
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(Constants.Instance.DocumentCompleted, id + ".json"))), id + " did not complete");
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(Constants.Instance.DocumentCompleted, id + ".json")), seconds), id + " did not complete");
             return DocumentStateDto.LoadState(id);
         }
 
@@ -256,6 +256,32 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void InOfflineModeCommandFilesOfTheCommandsFolderRun()
+        {
+            InNewDomain(() =>
+            {
+                AgentSettings.Set("OfflineModeEnabled", "true");
+                AgentSettings.Set("BELLATIAAccessKey", "local");
+                AgentSettings.Set("BELLATIASecretKey", "local");
+                var framework = Launch(AgentSettings.NewDataDirectory());
+                try
+                {
+                    Directory.CreateDirectory(Constants.Instance.NewCommandsDirectory);
+                    File.WriteAllText(Path.Combine(Constants.Instance.NewCommandsDirectory, "offline1"),
+                        "{\"ssmDocument\":{\"schemaVersion\":\"1.2\",\"runtimeConfig\":{\"test:sleep\":" + Sleep(0) + "}},\"parameters\":{}}");
+
+                    // Each reply to the messaging service, which offline mode lacks, is retried for 45 seconds first.
+                    Assert.Equal(ResultStatus.Success, CompletedState("123456789012.offline1." + InstanceId, 120).Status);
+                    Assert.True(WaitFor(() => File.Exists(Path.Combine(Constants.Instance.ExecutedCommandsDirectory, "offline1")), 120));
+                }
+                finally
+                {
+                    framework.Shutdown();
+                }
+            });
+        }
+
+        [Fact]
         public void DocumentWithUnknownPluginFailsWithTheReason()
         {
             InNewDomain(() =>
@@ -267,7 +293,8 @@ namespace Agent.Tests
 
                     var state = CompletedState("unknown");
                     Assert.Equal(ResultStatus.Failed, state.Status);
-                    Assert.Contains("test:noSuchPlugin", File.ReadAllText(state.LastResultFile));
+                    Assert.Contains("Plugin details cannot be found in repository with given plugin name test:noSuchPlugin",
+                        (string) JObject.Parse(File.ReadAllText(state.LastResultFile))["DocumentTraceOutput"]);
                 }
                 finally
                 {
