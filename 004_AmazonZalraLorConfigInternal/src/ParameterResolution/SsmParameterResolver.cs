@@ -35,12 +35,9 @@ namespace Amazon.ZalraLor.Config.Internal.ParameterResolution
             {
                 JObject jObject = JObject.Parse(message);
                 log.Debug("Parsed SSM message.");
-                // Names are matched without regard to case, as CommandDto reads them (offline commands carry
-                // "documentContent" and "parameters").
-                JToken documentContent = jObject.GetValue("DocumentContent", StringComparison.OrdinalIgnoreCase);
-                JToken jToken = documentContent["parameters"];
-                JToken jToken2 = jObject.GetValue("Parameters", StringComparison.OrdinalIgnoreCase);
-                JToken jToken3 = documentContent["runtimeConfig"];
+                JToken jToken = jObject["DocumentContent"]["parameters"];
+                JToken jToken2 = jObject["Parameters"];
+                JToken jToken3 = jObject["DocumentContent"]["runtimeConfig"];
                 if (jToken == null)
                 {
                     log.Debug("Parameters is not defined, skipping parameter resolution.");
@@ -76,7 +73,7 @@ namespace Amazon.ZalraLor.Config.Internal.ParameterResolution
                 log.Debug("Successfully rendered runtimeConfig.");
                 // The rendered text must parse as a JSON object, or a JSON parse error is thrown,
                 // which is not wrapped.
-                documentContent["runtimeConfig"].Replace(JObject.Parse(text));
+                jObject["DocumentContent"]["runtimeConfig"].Replace(JObject.Parse(text));
                 return jObject.ToString();
             }
             catch (Exception ex)
