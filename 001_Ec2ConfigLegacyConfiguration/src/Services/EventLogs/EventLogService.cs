@@ -62,9 +62,7 @@ namespace Ec2Config.LegacyConfiguration.Services.EventLogs
                     for (int idx = filter.Log.Entries.Count - 1; idx >= 0; idx--)
                     {
                         EventLogEntry entry = filter.Log.Entries[idx];
-                        // Because count is compared with ">", up to NumEntries + 1 matching
-                        // entries are written before the scan stops.
-                        if (filter.NumEntries >= 0 && count > filter.NumEntries) break;
+                        if (filter.NumEntries >= 0 && count >= filter.NumEntries) break;
 
                         if (filter.ApplyFilter(entry))
                         {
