@@ -58,9 +58,9 @@ namespace Agent.Tests
 
         [Theory]
         [InlineData(ServiceStatusType.Stopped, 2, 10, true, 3)]      // within the limit: restarted
-        [InlineData(ServiceStatusType.Stopped, 4, 10, false, 5)]     // at the hourly limit: left stopped
-        [InlineData(ServiceStatusType.Stopped, 5, 61, true, 0)]      // an hour on: window and counter reset
-        [InlineData(ServiceStatusType.NotStopped, 0, 10, false, 1)]  // running: left alone
+        [InlineData(ServiceStatusType.Stopped, 5, 10, false, 5)]     // at the hourly limit: left stopped
+        [InlineData(ServiceStatusType.Stopped, 5, 61, true, 1)]      // an hour on: window and counter reset
+        [InlineData(ServiceStatusType.NotStopped, 0, 10, false, 0)]  // running: left alone
         public void MonitorRestartsStoppedServiceWithinHourlyLimit(ServiceStatusType status, int count,
             int windowMinutesAgo, bool restarted, int savedCount)
         {
@@ -82,13 +82,28 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void ChecksOfARunningServiceDoNotUseUpTheHourlyStarts()
+        {
+            lock (Dir)
+            {
+                var machine = new FakeMachine { Status = ServiceStatusType.NotStopped };
+                var service = new ServiceDto { ServiceName = "Ec2Config", HourIntervalTime = DateTimeOffset.UtcNow };
+                for (int i = 0; i < 5; i++)
+                    service = RunMonitor(machine, service);
+                machine.Status = ServiceStatusType.Stopped;
+                RunMonitor(machine, service);
+                Assert.Equal(new[] { "Ec2Config" }, machine.Started);
+            }
+        }
+
+        [Fact]
         public void UnknownStatusFailsTheRunButStateIsSaved()
         {
             lock (Dir)
             {
                 var saved = RunMonitor(new FakeMachine { Status = ServiceStatusType.Unknown },
                     new ServiceDto { ServiceName = "Ec2Config", StartAttemptCount = 1 }, fails: true);
-                Assert.Equal(2, saved.StartAttemptCount);
+                Assert.Equal(1, saved.StartAttemptCount);
             }
         }
 

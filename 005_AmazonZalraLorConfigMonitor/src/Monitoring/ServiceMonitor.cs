@@ -81,8 +81,6 @@ namespace Amazon.ZalraLor.Config.Monitor.Monitoring
                 
                 log.DebugFormat("Service : {0} status is {1}", serviceDto.ServiceName, serviceStatus);
 
-                serviceDto.StartAttemptCount++;
-
                 switch (serviceStatus)
                 {
                     case ServiceStatusType.NotExist:
@@ -103,6 +101,7 @@ namespace Amazon.ZalraLor.Config.Monitor.Monitoring
 
                             // set the last start time
                             serviceDto.LastStartedTime = DateTimeOffset.UtcNow;
+                            serviceDto.StartAttemptCount++;
 
                             // set monitor state flag to possibly show that ec2confimon has started a service
                             Machine.SetEc2ConfigMonitorState();
