@@ -16,6 +16,7 @@ using Ec2Config.LegacyConfiguration.Services.SetENAConfig;
 using Ec2Config.LegacyConfiguration.Services.SetHibernateOnSleep;
 using Ec2Config.LegacyConfiguration.Services.SetMonitorAlwaysOn;
 using Ec2Config.LegacyConfiguration.Services.SetPassword;
+using Ec2Config.LegacyConfiguration.Services.SyncTime;
 using Ec2Config.LegacyConfiguration.Services.WindowsActivate;
 using Ec2ConfigLibrary;
 using Ec2ConfigLibrary.DataSets;
@@ -205,6 +206,7 @@ namespace Ec2Config.LegacyConfiguration
                 configEc2.Add("Ec2EventLog", typeof(EventLogService));
                 configEc2.Add("Ec2ConfigureRDP", typeof(ConfigureRDPService));
                 configEc2.Add("Ec2OutputRDPCert", typeof(OutputRDPCertService));
+                configEc2.Add("Ec2SyncTime", typeof(SyncTimeService));
                 configEc2.Add("Ec2WindowsActivate", typeof(WindowsActivateService));
                 configEc2.Add("Ec2DynamicBootVolumeSize", typeof(DynamicBootVolumeSizeService));
                 configEc2.Add("Ec2HandleUserData", typeof(HandleUserDataService));
