@@ -70,7 +70,7 @@ namespace Ec2ConfigLibrary.Model
         /// </summary>
         public static string GetCloudWatchPluginName
         {
-            get { return "AWS.EC2.Windows.CloudWatch.PlugIn"; }
+            get { return "BELLATIA.EC2.Windows.CloudWatch.PlugIn"; }
         }
 
         /// <summary>
