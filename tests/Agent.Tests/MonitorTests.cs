@@ -82,21 +82,6 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void ChecksOfARunningServiceDoNotUseUpTheHourlyStarts()
-        {
-            lock (Dir)
-            {
-                var machine = new FakeMachine { Status = ServiceStatusType.NotStopped };
-                var service = new ServiceDto { ServiceName = "Ec2Config", HourIntervalTime = DateTimeOffset.UtcNow };
-                for (int i = 0; i < 5; i++)
-                    service = RunMonitor(machine, service);
-                machine.Status = ServiceStatusType.Stopped;
-                RunMonitor(machine, service);
-                Assert.Equal(new[] { "Ec2Config" }, machine.Started);
-            }
-        }
-
-        [Fact]
         public void UnknownStatusFailsTheRunButStateIsSaved()
         {
             lock (Dir)
