@@ -106,15 +106,15 @@ namespace Amazon.ZalraLor.Config.Plugins.CloudWatch
 
             try
             {
+                // Stored before anything else can fail, because the catch block and the final log
+                // line both write through this context.
+                context = applyContext;
+
                 // These checks sit inside the try so a bad argument is reported as a failed
                 // result, not thrown to the caller.
                 Guard.AgainstNull(applyContext, "applyContext");
                 Guard.AgainstNull(pluginArgs, "Invalid configuration data for CloudWatch PlugIn");
                 Guard.AgainstEmptyOrWhiteSpace(pluginArgs.PluginConfiguration, "Invalid or empty configuration data for CloudWatch PlugIn");
-
-                // Stored before anything else can fail, because the catch block and the final log
-                // line both write through this context.
-                context = applyContext;
 
                 // Must run before the cancellation check and any Resolve, since it creates the
                 // stop policy and the container.
