@@ -54,10 +54,13 @@ namespace BELLATIA.EC2.Windows.CloudWatch
         public void AddOneFinishedComponent()
         {
             // Decrements and assignments are taken under the lock because steps finish on several
-            // pool threads at once.
+            // pool threads at once. A count already reset to Startable, or Impaired, stays as it is.
             lock (totalWorkItemCountLock)
             {
-                remainingWorkItemCount--;
+                if (remainingWorkItemCount > 0)
+                {
+                    remainingWorkItemCount--;
+                }
             }
         }
 
@@ -85,8 +88,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                     return ContextStatus.Running;
                 }
 
-                // Any negative count reads as Impaired, including a count driven below zero by
-                // extra decrements.
+                // Only an Impaired setting makes the count negative.
                 return ContextStatus.Impaired;
             }
             set
