@@ -23,6 +23,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.Configuration.Json
         {
             ComponentList = components.Cast<IComponentConfiguration>().ToList();
             Flows = flows;
+            PollInterval = DefaultPollInterval;
         }
 
         /// <summary>
