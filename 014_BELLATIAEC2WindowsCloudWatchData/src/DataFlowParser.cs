@@ -246,7 +246,8 @@ namespace BELLATIA.EC2.Windows.CloudWatch.DataFlowParser
             else if (nextSeparatorPosition == -1)
             {
                 identifierEndCharacterIndex = nextEndGroupPosition;
-                _state = ParsingState.AtEnd;
+                // Text after the ')' is left for the group's next lookahead, which refuses it.
+                _state = nextEndGroupPosition == MaxPosition ? ParsingState.AtEnd : ParsingState.ReadingEndGroup;
             }
             else
             {

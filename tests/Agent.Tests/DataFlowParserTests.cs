@@ -34,5 +34,12 @@ namespace Agent.Tests
             Flow flow;
             Assert.False(Parser.TryParseDataFlowDefinition(definition, out flow));
         }
+
+        [Fact]
+        public void TextAfterAClosedGroupIsNotParsed()
+        {
+            Flow flow;
+            Assert.False(Parser.TryParseDataFlowDefinition("(A,B)C", out flow));
+        }
     }
 }
