@@ -516,7 +516,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
 
         /// <summary>
         /// Returns false, never throws, when the configuration is missing, the type cannot be
-        /// resolved, or Configure throws; component may then be non-null but unusable.
+        /// resolved, or Configure refuses or throws; component may then be non-null but unusable.
         /// </summary>
         private bool TryCreateAndConfigureComponent(string componentId, out ILogComponent component)
         {
@@ -540,8 +540,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                     return false;
                 }
 
-                component.Configure(configuration);
-                return true;
+                return component.Configure(configuration);
 
             }
             catch (Exception e)
