@@ -233,7 +233,8 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                     Flow flow;
                     // A flow that fails parsing or validation is dropped with a warning and the
                     // rest are still used; an exception from ValidateFlow ends the whole method.
-                    if (Parser.TryParseDataFlowDefinition(flowDefinition, out flow) && ValidateFlow(flow))
+                    if (Parser.TryParseDataFlowDefinition(flowDefinition, out flow) &&
+                        flow.Validate() == ValidationStatus.Valid && ValidateFlow(flow))
                     {
                         flows.Add(flow);
                     }

@@ -11,6 +11,7 @@ using BELLATIA.EC2.Windows.CloudWatch.Configuration.Json;
 using BELLATIA.EC2.Windows.CloudWatch.CustomLog;
 using BELLATIA.EC2.Windows.CloudWatch.Interfaces;
 using BELLATIA.EC2.Windows.CloudWatch.Interfaces.Configuration;
+using Microsoft.Practices.Unity;
 using Xunit;
 
 namespace Agent.Tests
@@ -213,6 +214,18 @@ namespace Agent.Tests
 
             Assert.True(service.TryUploadLogs(group, "s", ref token, new[] { Event(DateTimeOffset.Now.AddDays(-3), "old"), Event(DateTimeOffset.Now, "new") }));
             Assert.Equal(new[] { "new" }, CloudWatchTestStore.Events(group, "s").Select(l => l.Split('\t')[1]));
+        }
+
+        [Fact]
+        public void EngineDropsAFlowWithALoop()
+        {
+            var logger = new RecordingLogger();
+            var container = new UnityContainer();
+            container.RegisterInstance<IComponentResolver>(new ComponentResolver(logger, null));
+            var configuration = new EngineConfiguration(new ComponentConfiguration[0], new FlowDefinitions { Flows = new[] { "A,B,A" } });
+
+            Assert.False(new Engine(container, logger).Configure(configuration));
+            Assert.Contains("WARN The data flow definition 'A,B,A' is not valid and will not be used", logger.Lines);
         }
     }
 }
