@@ -233,7 +233,8 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                     Flow flow;
                     // A flow that fails parsing or validation is dropped with a warning and the
                     // rest are still used; an exception from ValidateFlow ends the whole method.
-                    if (Parser.TryParseDataFlowDefinition(flowDefinition, out flow) && ValidateFlow(flow))
+                    if (Parser.TryParseDataFlowDefinition(flowDefinition, out flow) &&
+                        flow.Validate() == ValidationStatus.Valid && ValidateFlow(flow))
                     {
                         flows.Add(flow);
                     }
@@ -516,7 +517,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
 
         /// <summary>
         /// Returns false, never throws, when the configuration is missing, the type cannot be
-        /// resolved, or Configure throws; component may then be non-null but unusable.
+        /// resolved, or Configure refuses or throws; component may then be non-null but unusable.
         /// </summary>
         private bool TryCreateAndConfigureComponent(string componentId, out ILogComponent component)
         {
@@ -540,8 +541,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                     return false;
                 }
 
-                component.Configure(configuration);
-                return true;
+                return component.Configure(configuration);
 
             }
             catch (Exception e)
