@@ -29,17 +29,11 @@ namespace Agent.Tests
         [InlineData("A,(B,(C))")]
         [InlineData("A,,B")]
         [InlineData("A,B$")]
+        [InlineData("(A,B)C")]
         public void MalformedFlowIsNotParsed(string definition)
         {
             Flow flow;
             Assert.False(Parser.TryParseDataFlowDefinition(definition, out flow));
-        }
-
-        [Fact]
-        public void TextAfterAClosedGroupIsNotParsed()
-        {
-            Flow flow;
-            Assert.False(Parser.TryParseDataFlowDefinition("(A,B)C", out flow));
         }
     }
 }
