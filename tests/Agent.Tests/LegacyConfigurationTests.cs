@@ -14,6 +14,7 @@ using Ec2Config.LegacyConfiguration;
 using Ec2Config.LegacyConfiguration.Services.EventLogs;
 using Ec2Config.LegacyConfiguration.Services.InitializeDrives;
 using Ec2Config.LegacyConfiguration.Services.SetPassword;
+using Ec2Config.LegacyConfiguration.Services.WindowsActivate;
 using Ec2ConfigLibrary.DataSets;
 using Ec2ConfigLibrary.Ipc;
 using Ec2ConfigLibrary.Model;
@@ -256,6 +257,16 @@ namespace Agent.Tests
             var queue = (ThreadSafeQueue<IpcActionPairs>) typeof(LegacyConfigurator)
                 .GetField("threadSafeActionQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
             Assert.Equal(expected, string.Join(",", queue.DequeueAll().Select(a => a.Request)));
+        }
+
+        [Fact]
+        public void WindowsActivateActivatesNothingOnByolInstance()
+        {
+            SetMetadata("dynamic/instance-identity/document", "{\"billingProducts\" : null}");
+            AgentSettings.Set("KmsServerName", "kms.test.local");
+            new WindowsActivateService().Execute();
+            AgentSettings.Set("KmsServerName", null);
+            Assert.Null(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\SoftwareProtectionPlatform", "KeyManagementServiceName", null));
         }
     }
 }

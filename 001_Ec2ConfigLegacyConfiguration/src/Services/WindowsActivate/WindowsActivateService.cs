@@ -3,13 +3,15 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using Ec2ConfigLibrary.Model;
+using Ec2ConfigLibrary.Utils;
 using Microsoft.Win32;
 
 namespace Ec2Config.LegacyConfiguration.Services.WindowsActivate
 {
     /// <summary>
     /// Activates Windows against the KMS server: the app setting <c>KmsServerName</c>, when set, becomes
-    /// the machine's KMS server, then "slmgr.vbs /ato" activates. Runs after the machine is ready.
+    /// the machine's KMS server, then "slmgr.vbs /ato" activates. Runs after the machine is ready; a BYOL
+    /// instance is not activated.
     /// </summary>
     [Ec2ConfigPluginLoad(Public = true)]
     public class WindowsActivateService : ConfigPlugin
@@ -44,6 +46,12 @@ namespace Ec2Config.LegacyConfiguration.Services.WindowsActivate
 
         protected override void Run()
         {
+            if (Util.SystemDetails.WindowsLicenseType == LicenseType.Byol)
+            {
+                LogIt("Windows activation is not needed for BYOL users");
+                return;
+            }
+
             string kmsServer = ConfigurationManager.AppSettings["KmsServerName"];
             if (!string.IsNullOrEmpty(kmsServer))
                 SetMachineValue(SoftwareProtectionKey, "KeyManagementServiceName", kmsServer, RegistryValueKind.String);
