@@ -537,7 +537,7 @@ namespace Ec2Config.LegacyConfiguration
         }
 
         /// <summary>
-        /// Adding firewall policy to block outbound traffic to non-Amazon KMS to ensure proper KMS license activation
+        /// Adding firewall policy to block outbound traffic to Amazon KMS, as BYOL machines bring their own license activation
         /// This policy applies to all BYOL machines on InstanceOs >= 2012
         /// </summary>
         private void AddByolKmsFirewallBlock()

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -31,14 +30,13 @@ namespace Ec2ConfigLibrary.Utils
         }
 
         /// <summary>
-        /// Blocks outbound traffic on the KMS port to every host but the provider's KMS servers (app
-        /// setting <c>KmsServerAddresses</c>, comma-separated IPv4 addresses). Replaces the rule if it
-        /// exists.
+        /// Blocks outbound traffic on the KMS port to the provider's KMS servers (app setting
+        /// <c>KmsServerAddresses</c>, comma-separated IPv4 addresses). Replaces the rule if it exists.
         /// </summary>
         public void ConfigureAmazonKmsBlockRules()
         {
             string servers = ConfigurationManager.AppSettings["KmsServerAddresses"] ?? "169.254.169.250,169.254.169.251";
-            string remoteIps = ComplementRanges(servers.Split(',').Select(s => IPAddress.Parse(s.Trim())));
+            string remoteIps = string.Join(",", servers.Split(',').Select(s => IPAddress.Parse(s.Trim())));
             string netsh = Path.Combine(Environment.SystemDirectory, "netsh.exe");
             string output;
 
@@ -48,35 +46,6 @@ namespace Ec2ConfigLibrary.Utils
                 string.Format("advfirewall firewall add rule name=\"{0}\" dir=out action=block protocol=TCP remoteport={1} remoteip={2}",
                     KmsBlockRuleName, KmsPort, remoteIps), out output);
             LogWriter.Instance().WriteToLog("KMS firewall block rule added, exit code " + exitCode + " " + output);
-        }
-
-        /// <summary>
-        /// All IPv4 addresses except the given ones, as netsh ranges ("a-b,c-d").
-        /// </summary>
-        internal static string ComplementRanges(IEnumerable<IPAddress> excluded)
-        {
-            var ranges = new List<string>();
-            ulong start = 0;
-            foreach (ulong address in excluded.Select(ToNumber).Distinct().OrderBy(a => a))
-            {
-                if (address > start)
-                    ranges.Add(ToAddress(start) + "-" + ToAddress(address - 1));
-                start = address + 1;
-            }
-            if (start <= uint.MaxValue)
-                ranges.Add(ToAddress(start) + "-" + ToAddress(uint.MaxValue));
-            return string.Join(",", ranges);
-        }
-
-        private static ulong ToNumber(IPAddress address)
-        {
-            byte[] b = address.GetAddressBytes();
-            return ((ulong) b[0] << 24) | ((ulong) b[1] << 16) | ((ulong) b[2] << 8) | b[3];
-        }
-
-        private static string ToAddress(ulong number)
-        {
-            return string.Format("{0}.{1}.{2}.{3}", (number >> 24) & 255, (number >> 16) & 255, (number >> 8) & 255, number & 255);
         }
     }
 }
