@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Ec2ConfigLibrary.Model;
 using Microsoft.Win32;
@@ -13,15 +15,21 @@ namespace Ec2Config.LegacyConfiguration.Provider
         private const string SqlServerKey = @"SOFTWARE\Microsoft\Microsoft SQL Server";
 
         /// <summary>
-        /// The billing product codes in the instance identity document.
+        /// The SQL Server editions billed with the instance: the billing product codes in the instance identity
+        /// document that the app setting <c>SqlServerBillingCodes</c> ("code=Edition;...") names.
         /// </summary>
         public List<string> GetBilledEditions()
         {
             var editions = new List<string>();
+            Dictionary<string, string> names = (ConfigurationManager.AppSettings["SqlServerBillingCodes"] ?? string.Empty).Split(';')
+                .Select(m => m.Split('=')).Where(p => p.Length == 2).ToDictionary(p => p[0].Trim(), p => p[1].Trim());
             string document = new InstanceMetaDataHndlr().GetMetaData("dynamic/instance-identity/document", true);
             Match products = Regex.Match(document ?? string.Empty, "\"billingProducts\"\\s*:\\s*\\[([^\\]]*)\\]");
             foreach (Match code in Regex.Matches(products.Groups[1].Value, "\"([^\"]+)\""))
-                editions.Add(code.Groups[1].Value);
+            {
+                if (names.ContainsKey(code.Groups[1].Value))
+                    editions.Add(names[code.Groups[1].Value]);
+            }
             return editions;
         }
 
