@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.Management;
 using Ec2ConfigLibrary.Model;
@@ -36,15 +37,17 @@ namespace Ec2Config.LegacyConfiguration.Services.SetDriveLetter
                 if (parts.Length != 2)
                     continue;
 
-                string label = parts[0].Trim().Replace("'", "\\'");
+                string label = parts[0].Trim();
                 string letter = parts[1].Trim().TrimEnd(':').ToUpperInvariant() + ":";
-                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume WHERE Label = '" + label + "'"))
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume"))
                 {
                     foreach (ManagementObject volume in searcher.Get())
                     {
+                        if (!label.Equals(volume["Label"] as string, StringComparison.OrdinalIgnoreCase))
+                            continue;
                         volume["DriveLetter"] = letter;
                         volume.Put();
-                        LogIt("Volume '" + parts[0].Trim() + "' set to " + letter);
+                        LogIt("Volume '" + label + "' set to " + letter);
                     }
                 }
             }
