@@ -11,10 +11,5 @@ namespace Amazon.EC2Messaging
         /// The name the service is signed and addressed with.
         /// </summary>
         public const string ServiceName = "ec2messages";
-
-        /// <summary>
-        /// The version of the service's interface that the marshallers speak.
-        /// </summary>
-        public const string ServiceVersion = "2016-11-14";
     }
 }

@@ -13,12 +13,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration
     /// </summary>
     public static class EnterpriseLibraryContainer
     {
-        private static IServiceLocator current = new LibraryLocator();
+        private static readonly IServiceLocator current = new LibraryLocator();
 
         public static IServiceLocator Current
         {
             get { return current; }
-            set { current = value; }
         }
 
         private class LibraryLocator : ServiceLocatorImplBase

@@ -170,11 +170,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Validation.Validators
         private readonly int lowerBound;
         private readonly int upperBound;
 
-        public StringLengthValidatorAttribute(int upperBound)
-            : this(0, upperBound)
-        {
-        }
-
         public StringLengthValidatorAttribute(int lowerBound, int upperBound)
         {
             this.lowerBound = lowerBound;

@@ -11,8 +11,6 @@ namespace Microsoft.Practices.Unity
 {
     public interface IUnityContainer : IDisposable
     {
-        IUnityContainer Parent { get; }
-
         IEnumerable<ContainerRegistration> Registrations { get; }
 
         IUnityContainer RegisterType(Type from, Type to, string name, LifetimeManager lifetimeManager, params InjectionMember[] injectionMembers);
@@ -109,13 +107,7 @@ namespace Microsoft.Practices.Unity
         public ResolutionFailedException(Type typeRequested, string nameRequested, string message, Exception innerException)
             : base(string.Format("Resolution of the dependency failed, type = \"{0}\", name = \"{1}\".\r\nException occurred while: {2}", typeRequested, nameRequested ?? "(none)", message), innerException)
         {
-            TypeRequested = typeRequested == null ? null : typeRequested.FullName;
-            NameRequested = nameRequested;
         }
-
-        public string TypeRequested { get; private set; }
-
-        public string NameRequested { get; private set; }
     }
 
     /// <summary>
@@ -172,8 +164,6 @@ namespace Microsoft.Practices.Unity
             strategies = parent == null ? new StagedStrategyChain<UnityBuildStage>() : parent.strategies;
             policies = new PolicyList(parent == null ? null : parent.policies);
         }
-
-        public IUnityContainer Parent { get { return parent; } }
 
         public IEnumerable<ContainerRegistration> Registrations
         {

@@ -168,15 +168,12 @@ namespace Amazon.Runtime.Internal
         IDictionary<string, string> Headers { get; }
 
         byte[] Content { get; set; }
-
-        AmazonWebServiceRequest OriginalRequest { get; }
     }
 
     public class DefaultRequest : IRequest
     {
         public DefaultRequest(AmazonWebServiceRequest request, string serviceName)
         {
-            OriginalRequest = request;
             ServiceName = serviceName;
             HttpMethod = "POST";
             ResourcePath = string.Empty;
@@ -192,8 +189,6 @@ namespace Amazon.Runtime.Internal
         public IDictionary<string, string> Headers { get; private set; }
 
         public byte[] Content { get; set; }
-
-        public AmazonWebServiceRequest OriginalRequest { get; private set; }
     }
 }
 
@@ -262,9 +257,6 @@ namespace Amazon.Runtime.Internal.Transform
         public HttpErrorResponseException(UnmarshallerContext context)
             : base(string.Format("The remote server returned an error: ({0}) {1}.", (int) context.StatusCode, context.StatusCode))
         {
-            Response = context;
         }
-
-        public UnmarshallerContext Response { get; private set; }
     }
 }

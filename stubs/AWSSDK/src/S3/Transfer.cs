@@ -58,11 +58,8 @@ namespace Amazon.S3.Transfer
     /// </summary>
     public class TransferUtility : IDisposable
     {
-        private readonly AmazonS3Client client;
-
         public TransferUtility(AmazonS3Client client, TransferUtilityConfig config)
         {
-            this.client = client;
             Config = config;
         }
 

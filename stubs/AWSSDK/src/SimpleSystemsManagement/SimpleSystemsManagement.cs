@@ -79,8 +79,7 @@ namespace Amazon.SimpleSystemsManagement
 
     public enum AssociationFilterKey
     {
-        InstanceId,
-        Name
+        InstanceId
     }
 
     public class AmazonSimpleSystemsManagementConfig : ClientConfig
@@ -129,13 +128,11 @@ namespace Amazon.SimpleSystemsManagement
         {
             var filters = request.AssociationFilterList ?? new List<AssociationFilter>();
             var instanceIds = filters.Where(f => f.Key == AssociationFilterKey.InstanceId).Select(f => f.Value).ToList();
-            var names = filters.Where(f => f.Key == AssociationFilterKey.Name).Select(f => f.Value).ToList();
             var root = Path.GetDirectoryName(StorePath("associations", "x"));
             var associations = Directory.GetDirectories(root)
                 .Where(d => instanceIds.Count == 0 || instanceIds.Contains(Path.GetFileName(d)))
                 .SelectMany(d => Directory.GetFiles(d).OrderBy(f => f, StringComparer.Ordinal)
-                    .Select(f => new Association { InstanceId = Path.GetFileName(d), Name = Path.GetFileName(f) }))
-                .Where(a => names.Count == 0 || names.Contains(a.Name));
+                    .Select(f => new Association { InstanceId = Path.GetFileName(d), Name = Path.GetFileName(f) }));
             if (request.MaxResults > 0)
                 associations = associations.Take(request.MaxResults);
             return new ListAssociationsResponse { Associations = associations.ToList() };
