@@ -1,6 +1,5 @@
-using System;
-using System.Collections;
 using System.Data;
+using Ec2ConfigLibrary.DataSets;
 
 namespace Ec2WallpaperInfo {
     /// <summary>
@@ -28,88 +27,56 @@ namespace Ec2WallpaperInfo {
         /// <summary>
         /// One line of the wallpaper per row; source is "metadata", "environmentvariable" or "built-in".
         /// </summary>
-        public class WallpaperInformationDataTable : DataTable, IEnumerable {
-            public WallpaperInformationDataTable() : base("WallpaperInformation") {
-                Columns.Add("name", typeof(string));
-                Columns.Add("source", typeof(string));
-                Columns.Add("identifier", typeof(string));
-            }
-
-            public int Count {
-                get { return Rows.Count; }
-            }
-
-            public WallpaperInformationRow this[int index] {
-                get { return (WallpaperInformationRow)Rows[index]; }
-            }
-
-            public IEnumerator GetEnumerator() {
-                return Rows.GetEnumerator();
-            }
-
-            protected override Type GetRowType() {
-                return typeof(WallpaperInformationRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new WallpaperInformationRow(builder);
+        public class WallpaperInformationDataTable : TypedTable<WallpaperInformationRow> {
+            public WallpaperInformationDataTable() : base("WallpaperInformation", b => new WallpaperInformationRow(b)) {
+                AddColumn<string>("name", null);
+                AddColumn<string>("source", null);
+                AddColumn<string>("identifier", null);
             }
         }
 
-        public class WallpaperInformationRow : DataRow {
+        public class WallpaperInformationRow : TypedRow {
             internal WallpaperInformationRow(DataRowBuilder builder) : base(builder) {
             }
 
             public string name {
-                get { return (string)this["name"]; }
+                get { return Field<string>("name"); }
             }
 
             public string source {
-                get { return (string)this["source"]; }
+                get { return Field<string>("source"); }
             }
 
             public string identifier {
-                get { return (string)this["identifier"]; }
+                get { return Field<string>("identifier"); }
             }
         }
 
         /// <summary>
         /// Switches for the memory, processing power and I/O lines of known instance types.
         /// </summary>
-        public class GlobalSettingsDataTable : DataTable {
-            public GlobalSettingsDataTable() : base("GlobalSettings") {
-                Columns.Add("AddMemory", typeof(bool));
-                Columns.Add("AddECU", typeof(bool));
-                Columns.Add("AddIO", typeof(bool));
-            }
-
-            public GlobalSettingsRow this[int index] {
-                get { return (GlobalSettingsRow)Rows[index]; }
-            }
-
-            protected override Type GetRowType() {
-                return typeof(GlobalSettingsRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new GlobalSettingsRow(builder);
+        public class GlobalSettingsDataTable : TypedTable<GlobalSettingsRow> {
+            public GlobalSettingsDataTable() : base("GlobalSettings", b => new GlobalSettingsRow(b)) {
+                AddColumn<bool>("AddMemory", null);
+                AddColumn<bool>("AddECU", null);
+                AddColumn<bool>("AddIO", null);
             }
         }
 
-        public class GlobalSettingsRow : DataRow {
+        public class GlobalSettingsRow : TypedRow {
             internal GlobalSettingsRow(DataRowBuilder builder) : base(builder) {
             }
 
             public bool AddMemory {
-                get { return (bool)this["AddMemory"]; }
+                get { return Field<bool>("AddMemory"); }
             }
 
             public bool AddECU {
-                get { return (bool)this["AddECU"]; }
+                get { return Field<bool>("AddECU"); }
             }
 
             public bool AddIO {
-                get { return (bool)this["AddIO"]; }
+                get { return Field<bool>("AddIO"); }
             }
         }
     }
