@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Amazon.ZalraLor.Config.Main.CLI.Model;
@@ -128,8 +129,8 @@ namespace Agent.Tests
         [Fact]
         public void VersionOptionReportsTheInstalledService()
         {
-            var text = Run("--ec2config-version");
-            Assert.True(text.Contains("Ec2Config version: ") || text.Contains("Ec2Config service is not installed at "), text);
+            var service = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ec2Config.LegacyConfiguration.exe");
+            Assert.Contains("Ec2Config version: " + FileVersionInfo.GetVersionInfo(service).FileVersion, Run("--ec2config-version"));
         }
     }
 }

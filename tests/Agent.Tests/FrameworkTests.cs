@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Internal.Client.Coral;
 using Amazon.ZalraLor.Config.Internal.Metadata;
 using Amazon.ZalraLor.Config.Internal.Model;
 using Amazon.ZalraLor.Config.Internal.ParameterResolution.Error;
@@ -67,7 +68,7 @@ namespace Agent.Tests
             Assert.Equal("plain", document.DocumentId);
 
             Assert.Throws<JsonSerializationException>(() => DocumentDto.ParseFromString("nameless", "{\"runtimeConfig\":{}}", null, out document));
-            Assert.ThrowsAny<System.Exception>(() => DocumentDto.ParseFromString("future", "{\"schemaVersion\":\"9.9\"}", null, out document));
+            Assert.Throws<InvalidDocumentException>(() => DocumentDto.ParseFromString("future", "{\"schemaVersion\":\"9.9\"}", null, out document));
         }
 
         [Fact]
