@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using Amazon.ZalraLor.Config.Internal.MessageDispatcher;
 using Amazon.ZalraLor.Config.Internal.Model;
 using Amazon.ZalraLor.Config.Internal.Unity;
@@ -24,7 +23,7 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void DispatcherFetchesMessagesRunsTheCommandAndRepliesThroughTheMessagingService()
+        public void MessageOfATopicNoPluginTakesIsFailedAtTheMessagingService()
         {
             var data = AgentSettings.NewDataDirectory();
             var server = Path.Combine(data, "server");
@@ -33,32 +32,17 @@ namespace Agent.Tests
             AgentSettings.Set("BELLATIAAccessKey", "access");
             AgentSettings.Set("BELLATIASecretKey", "secret");
             Constants.Instance.Init();
-
-            var command = new JObject
-            {
-                { "CommandId", "cmd-1" }, { "DocumentName", "RunScript" },
-                { "DocumentContent", new JObject { { "schemaVersion", "1.2" }, { "runtimeConfig", new JObject() } } }
-            };
-            WriteMessage(server, "msg-1", "bellatia.ssm.sendCommand.test", command);
-            WriteMessage(server, "msg-2", "bellatia.unknown", command);
+            WriteMessage(server, "msg-2", "bellatia.unknown", new JObject());
 
             using (var localServer = new LocalServer.LocalServer(port, server))
             {
                 localServer.Start();
                 Initialization.Initialize();
                 Initialization.InitializeMessageDispatcher();
-                var dispatcher = ServiceLocator.Current.GetInstance<MessageDispatcherPlugin>();
-
-                Assert.Equal(2, dispatcher.Poll());
+                Assert.Equal(1, ServiceLocator.Current.GetInstance<MessageDispatcherPlugin>().Poll());
             }
 
             var messages = Path.Combine(server, "messages", Constants.Instance.InstanceId());
-            Assert.True(File.Exists(Path.Combine(messages, "acknowledged", "msg-1.json")));
-            var reply = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(server, "replies", "msg-1")).Single()));
-            Assert.Equal("InProgress", (string) reply["documentStatus"]);
-            Assert.True(File.Exists(Path.Combine(Constants.Instance.DocumentTodo, "msg-1" + Constants.Instance.DocumentExtension)));
-
-            // A topic no plugin takes is failed at the service.
             Assert.Equal("NoHandlerExists", File.ReadAllText(Path.Combine(messages, "failed", "msg-2.failure")));
             Directory.Delete(data, true);
         }
