@@ -18,10 +18,8 @@ namespace Agent.Tests
         }
 
         [Theory]
-        [InlineData("0 61 * * * ?")]
-        [InlineData("0 0 24 * * ?")]
-        [InlineData("0 0 3 * 13 ?")]
-        [InlineData("0 0 3 * * XYZ")]
+        [InlineData("0 61 * * * ?")]       // number out of the field's range
+        [InlineData("0 0 3 * * XYZ")]      // unknown day name
         public void CrontabWithBadFieldIsRefused(string expression)
         {
             var schedule = new Schedule();

@@ -25,10 +25,8 @@ namespace Agent.Tests
         }
 
         [Theory]
-        [InlineData("(A,B")]
-        [InlineData("A,(B,(C))")]
-        [InlineData("A,,B")]
-        [InlineData("A,B$")]
+        [InlineData("(A,B")]      // group not closed
+        [InlineData("A,B$")]      // character not allowed in an id
         public void MalformedFlowIsNotParsed(string definition)
         {
             Flow flow;

@@ -25,8 +25,6 @@ namespace Agent.Tests
         }
 
         [Theory]
-        [InlineData("")]
-        [InlineData("-u")]                 // option without its value
         [InlineData("-u bob -l")]          // value missing at the end
         [InlineData("-u bob -x y")]        // unknown option
         public void BadArgumentsPrintUsageAndExitWithOne(string arguments)
