@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
-using System.Text;
 using System.Threading;
 using Amazon.ZalraLor.Config.ConsoleLogger;
 using Ec2Config.LegacyConfiguration;
@@ -30,9 +27,9 @@ namespace Agent.Tests
     public class LegacyConfigurationTests
     {
         /// <summary>
-        /// Metadata entries served on the address in the tests' App.config; a missing entry gives 404.
+        /// The metadata service, serving the files under metadata/ of its folder; a missing entry gives 404.
         /// </summary>
-        private static readonly Dictionary<string, string> Metadata = new Dictionary<string, string>();
+        private static readonly LocalServer.LocalServer Server;
         private static readonly string TempDir = Path.Combine(Path.GetTempPath(), "agent-tests-001-" + Process.GetCurrentProcess().Id);
 
         static LegacyConfigurationTests()
@@ -45,30 +42,20 @@ namespace Agent.Tests
             // As the service host does: the client channel for the configurator's own IPC server.
             ChannelServices.RegisterChannel(new IpcClientChannel("ipcclient", new BinaryClientFormatterSinkProvider()), false);
 
-            var listener = new HttpListener();
-            listener.Prefixes.Add(InstanceMetadataTokenProvider.MetadataBaseAddress.ToString());
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context = listener.GetContext();
-                    string path = context.Request.Url.AbsolutePath.Substring(InstanceMetadataTokenProvider.MetadataBaseAddress.AbsolutePath.Length);
-                    string value;
-                    lock (Metadata)
-                        Metadata.TryGetValue(path, out value);
-                    context.Response.StatusCode = value == null ? 404 : 200;
-                    byte[] body = Encoding.UTF8.GetBytes(value ?? string.Empty);
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
+            Server = new LocalServer.LocalServer(AgentSettings.FreePort(), Path.Combine(TempDir, "server"));
+            Server.Start();
+        }
+
+        public LegacyConfigurationTests()
+        {
+            AgentSettings.Set("MetadataBaseAddress", string.Format("http://127.0.0.1:{0}/latest/", Server.Port));
         }
 
         private static void SetMetadata(string path, string value)
         {
-            lock (Metadata)
-                Metadata[path] = value;
+            var file = Path.Combine(Server.Folder, "metadata", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, value);
         }
 
         private static object Call(object target, string method, params object[] args)

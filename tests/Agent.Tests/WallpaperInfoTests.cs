@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using Ec2WallpaperInfo;
 using Xunit;
 
@@ -13,36 +8,6 @@ namespace Agent.Tests
 {
     public class WallpaperInfoTests
     {
-        /// <summary>Serves the given metadata entries below /latest/ on a free local port; anything else is 404.</summary>
-        static HttpListener ServeMetadata(Dictionary<string, string> entries, out string prefix)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var listener = new HttpListener();
-            prefix = "http://127.0.0.1:" + port + "/latest/";
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch { return; }
-                    string value;
-                    var found = entries.TryGetValue(context.Request.Url.AbsolutePath.Substring("/latest/".Length), out value);
-                    context.Response.StatusCode = found ? 200 : 404;
-                    var body = Encoding.UTF8.GetBytes(found ? value : "");
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
-
-            return listener;
-        }
-
         /// <summary>
         /// Builds the text in an application domain of its own whose config file points the metadata
         /// handler at the given address, as the program's own config file would.
@@ -104,16 +69,18 @@ namespace Agent.Tests
         [Fact]
         public void DisplayTextComesFromSettingsRowsAndInstanceType()
         {
-            var entries = new Dictionary<string, string>
-            {
-                { "meta-data/instance-type", "m1.small" },
-                { "meta-data/instance-id", "i-0123456789abcdef0" },
-            };
+            var server = Path.Combine(Path.GetTempPath(), "wallpaper-server-" + Guid.NewGuid().ToString("N"));
+            var instanceType = Path.Combine(server, "metadata", "meta-data", "instance-type");
+            Directory.CreateDirectory(Path.GetDirectoryName(instanceType));
+            File.WriteAllText(instanceType, "m1.small");
+            File.WriteAllText(Path.Combine(server, "metadata", "meta-data", "instance-id"), "i-0123456789abcdef0");
             var computerName = Environment.GetEnvironmentVariable("COMPUTERNAME");
             Environment.SetEnvironmentVariable("COMPUTERNAME", "web01");
-            string address;
-            using (ServeMetadata(entries, out address))
+            var port = AgentSettings.FreePort();
+            var address = string.Format("http://127.0.0.1:{0}/latest/", port);
+            using (var localServer = new LocalServer.LocalServer(port, server))
             {
+                localServer.Start();
                 try
                 {
                     // Rows in file order; a metadata entry the service lacks and an unknown built-in drop out.
@@ -127,12 +94,13 @@ namespace Agent.Tests
                         BuildDisplayText(Settings, address));
 
                     // Without the instance type no text (and no wallpaper) is made.
-                    entries.Remove("meta-data/instance-type");
+                    File.Delete(instanceType);
                     Assert.Equal("WebException", Assert.Throws<Exception>(() => BuildDisplayText(Settings, address)).Message);
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("COMPUTERNAME", computerName);
+                    Directory.Delete(server, true);
                 }
             }
         }
