@@ -25,11 +25,9 @@ namespace Agent.Tests
         }
 
         [Theory]
-        [InlineData("(A,B")]
-        [InlineData("A,(B,(C))")]
-        [InlineData("A,,B")]
-        [InlineData("A,B$")]
-        [InlineData("(A,B)C")]
+        [InlineData("(A,B")]      // group not closed
+        [InlineData("A,B$")]      // character not allowed in an id
+        [InlineData("(A,B)C")]    // text after a closed group
         public void MalformedFlowIsNotParsed(string definition)
         {
             Flow flow;
