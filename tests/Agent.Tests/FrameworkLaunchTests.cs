@@ -236,7 +236,7 @@ namespace Agent.Tests
                     {
                         send("quick", "bellatia.ssm.sendCommand.1", command(0, null));
                         Assert.True(WaitFor(() => File.Exists(Path.Combine(server, "messages", InstanceId, "deleted", "quick.json"))), "not deleted");
-                        Assert.Contains("\"documentStatus\":\"InProgress\"", replies("quick"));
+                        Assert.Contains("\"documentStatus\":\"Success\"", replies("quick"));
                         Assert.Contains("slept", replies("quick"));
 
                         var started = Path.Combine(data, "started");

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Amazon.SimpleSystemsManagement;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Internal.Client.Coral;
 using Amazon.ZalraLor.Config.Internal.Metadata;
 using Amazon.ZalraLor.Config.Internal.Model;
 using Amazon.ZalraLor.Config.Internal.ParameterResolution.Error;
@@ -110,6 +112,17 @@ namespace Agent.Tests
             result = new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
                 new PluginArgs { PluginConfiguration = configuration });
             Assert.Equal(ResultStatus.Failed, result.Status);
+        }
+
+        [Fact]
+        public void SuccessIsReportedAsSuccessAndBundleVersionsAboveZeroAreValid()
+        {
+            Assert.Same(AssociationStatusName.Success, ResultStatus.Success.ConvertToAssociationStatusName());
+            Assert.Same(CommandInvocationStatus.Success, ResultStatus.Success.ConvertToCommandInvocationStatusName());
+
+            string message;
+            Assert.True(ValidationUtils.ValidateVersion(new System.Version("2.0"), out message), message);
+            Assert.False(ValidationUtils.ValidateVersion(new System.Version("0.0"), out message));
         }
 
         [Fact]

@@ -71,9 +71,8 @@ namespace Amazon.ZalraLor.Config.Internal.Model
                 return false;
             }
 
-            // Unset Build and Revision are -1, so "1.0" sums to 0 and fails; "1.1" sums to 1 and
-            // passes.
-            if (version.Major + version.Minor + version.Build + version.Revision <= 0)
+            // Unset parts (-1) compare below 0, so only a version of zeros ("0.0", "0.0.0.0") fails.
+            if (version <= new Version(0, 0, 0, 0))
             {
                 validationMessage = "Version needs to be greater than zero";
                 return false;

@@ -39,7 +39,7 @@ namespace Amazon.ZalraLor.Config.Internal.Client.Coral
         }
 
         /// <summary>
-        /// Success and SuccessReboot map to Pending, and only Skipped maps to Success. TimedOut is
+        /// Success and Skipped map to Success, SuccessReboot to Pending. TimedOut is
         /// not listed, so it throws NotSupportedException like any other unlisted value.
         /// </summary>
         public static AssociationStatusName ConvertToAssociationStatusName(this ResultStatus resultStatus)
@@ -48,10 +48,10 @@ namespace Amazon.ZalraLor.Config.Internal.Client.Coral
             {
                 case ResultStatus.NotStarted:
                 case ResultStatus.InProgress:
-                case ResultStatus.Success:
                 case ResultStatus.SuccessReboot:
                 case ResultStatus.Cancelled:
                     return AssociationStatusName.Pending;
+                case ResultStatus.Success:
                 case ResultStatus.Skipped:
                     return AssociationStatusName.Success;
                 case ResultStatus.Failed:
@@ -62,7 +62,7 @@ namespace Amazon.ZalraLor.Config.Internal.Client.Coral
         }
 
         /// <summary>
-        /// Success and SuccessReboot map to InProgress, and only Skipped maps to Success. Any value
+        /// Success and Skipped map to Success, SuccessReboot to InProgress. Any value
         /// not listed throws NotSupportedException.
         /// </summary>
         public static CommandInvocationStatus ConvertToCommandInvocationStatusName(this ResultStatus resultStatus)
@@ -72,9 +72,9 @@ namespace Amazon.ZalraLor.Config.Internal.Client.Coral
                 case ResultStatus.NotStarted:
                 case ResultStatus.InProgress:
                     return CommandInvocationStatus.Pending;
-                case ResultStatus.Success:
                 case ResultStatus.SuccessReboot:
                     return CommandInvocationStatus.InProgress;
+                case ResultStatus.Success:
                 case ResultStatus.Skipped:
                     return CommandInvocationStatus.Success;
                 case ResultStatus.Failed:
