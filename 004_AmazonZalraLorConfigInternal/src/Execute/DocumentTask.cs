@@ -721,7 +721,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
         }
 
         /// <summary>
-        /// Polls the active job count. Under SoftStop it waits up to
+        /// Polls the active job count. Under HardStop it waits up to
         /// HardStopPluginExecutionTimeoutInSeconds in 0.5 s steps. Otherwise it waits up to
         /// SoftStopPluginExecutionTimeoutInSeconds in 10 s steps. The interval is subtracted before
         /// sleeping, so with a 60 s budget and 10 s steps there are at most 5 sleeps, or 50 s. It
@@ -732,7 +732,7 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
             Log.DebugFormat("waiting for Document={0} to complete.", this.DocumentId);
             TimeSpan timeToWait = TimeSpan.FromSeconds(Constants.Instance.SoftStopPluginExecutionTimeoutInSeconds);
             var waitInterval = TimeSpan.FromSeconds(10);
-            if (stopType == StopType.SoftStop)
+            if (stopType == StopType.HardStop)
             {
                 timeToWait = TimeSpan.FromSeconds(Constants.Instance.HardStopPluginExecutionTimeoutInSeconds);
                 waitInterval = TimeSpan.FromSeconds(0.5);
