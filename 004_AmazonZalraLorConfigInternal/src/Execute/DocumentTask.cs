@@ -1045,9 +1045,9 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                     RuntimeStatus = new Dictionary<string, PluginResultDto>()
                     {
                         {
-                          "updateAgent", new PluginResultDto
+                          pluginId, new PluginResultDto
                             {
-                                Name = "bellatia:updateAgent",
+                                Name = documentDto.GetPluginConfig(pluginId).Name,
                                 Code = result.ResultCode.ToString(CultureInfo.InvariantCulture),
                                 Status = documentDto.IsCommandDocument ?
                                         CoralUtil.ConvertToCommandInvocationStatusName(result.Status).ToString() :
