@@ -48,9 +48,9 @@ namespace Amazon.ZalraLor.Config.Internal.Framework
         private IScheduledTaskStore taskSchedulerStore;
 
         /// <summary>
-        /// Initializes logging and the container, starts the documents manager with its workers, the command
-        /// repository, the GetDocument plugin and the message dispatcher, then forces a garbage collection before
-        /// trimming the working set, so freed memory is not paged back in.
+        /// Initializes logging and the container, loads the bundle state, starts the documents manager with its
+        /// workers, the command repository, the GetDocument plugin and the message dispatcher, then forces a garbage
+        /// collection before trimming the working set, so freed memory is not paged back in.
         /// </summary>
         public void Launch()
         {
@@ -60,6 +60,7 @@ namespace Amazon.ZalraLor.Config.Internal.Framework
                 log = LogFactory.GetLogger(typeof(Framework));
                 log.Info("Launching the plugin framework.");
                 bundleRepository = ServiceLocator.Current.GetInstance<IBundleRepository>();
+                bundleRepository.LoadState();
                 documentRepository = ServiceLocator.Current.GetInstance<IDocumentRepository>();
                 commandRepository = ServiceLocator.Current.GetInstance<ICommandRepository>();
                 taskSchedulerStore = ServiceLocator.Current.GetInstance<IScheduledTaskStore>();
@@ -174,6 +175,10 @@ namespace Amazon.ZalraLor.Config.Internal.Framework
                 documentsManagerStopTask.Wait(timeoutTimeSpan);
                 log.Debug("DocumentsManager stopped.");
             }).Wait(timeoutTimeSpan);
+            if (bundleRepository != null)
+            {
+                bundleRepository.SaveState();
+            }
             Initialization.Dispose();
 
             frameworkDisposed = true;

@@ -135,7 +135,7 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
 
             lock (SyncRoot)
             {
-                activeBundlesByName.Add(bundle.Name, bundle);
+                activeBundlesByName[bundle.Name] = bundle;
                 if (refreshPlugins)
                 {
                     FindAndAddPlugins(bundle);
