@@ -189,9 +189,9 @@ namespace Amazon.ZalraLor.Config.Internal.Model
                 //create a unique relative key path under s3://bucket/map from ssm or ec2config that owns the document
                 if (IsCommandDocument)
                     return string.Format("{0}/{1}" , CommandId, Constants.Instance.InstanceId());
-               // Non-command documents are keyed by DocumentName instead of CommandId, giving
-               // "name/instanceId".
-               return string.Format("{0}/{1}", DocumentName, Constants.Instance.InstanceId());
+               // Non-command documents are keyed by DocumentName, or by DocumentId when they have no
+               // name, giving "name/instanceId".
+               return string.Format("{0}/{1}", DocumentName ?? DocumentId, Constants.Instance.InstanceId());
             }
         }
 
