@@ -1747,6 +1747,10 @@ namespace Ec2Config.LegacyConfiguration
             string authorizedGroup = ConfigConstants.LocalAdminGroup();
 
             bool customGroupEntry = ConfigurationManager.AppSettings.AllKeys.Contains("IpcAuthorizedGroup");
+            if (customGroupEntry)
+            {
+                authorizedGroup = ConfigurationManager.AppSettings["IpcAuthorizedGroup"];
+            }
 
             ipcSinkProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
 
