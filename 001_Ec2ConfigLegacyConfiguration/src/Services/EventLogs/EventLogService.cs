@@ -17,6 +17,7 @@ namespace Ec2Config.LegacyConfiguration.Services.EventLogs
     {
         private readonly List<FilterParameter> filters = new List<FilterParameter>();
         private readonly List<EventLog> eventLogHolder = new List<EventLog>();
+        private readonly object configFileLock = new object();
 
         ~EventLogService()
         {
@@ -116,11 +117,14 @@ namespace Ec2Config.LegacyConfiguration.Services.EventLogs
 
         private void UpdateFilterTime(DateTime time, int tableIndex)
         {
-            EventLogConfig eventLogConfigDatSet = new EventLogConfig();
-            eventLogConfigDatSet.ReadXml(ConfigConstants.EventLogConfig);
-            // Relies on the event rows keeping the same order as when SetFilterParams read them.
-            eventLogConfigDatSet.Event[tableIndex].LastMessageTime = time;
-            eventLogConfigDatSet.WriteXml(ConfigConstants.EventLogConfig);
+            lock (configFileLock)
+            {
+                EventLogConfig eventLogConfigDatSet = new EventLogConfig();
+                eventLogConfigDatSet.ReadXml(ConfigConstants.EventLogConfig);
+                // Relies on the event rows keeping the same order as when SetFilterParams read them.
+                eventLogConfigDatSet.Event[tableIndex].LastMessageTime = time;
+                eventLogConfigDatSet.WriteXml(ConfigConstants.EventLogConfig);
+            }
         }
 
         private void EventLogCallback(object source, EntryWrittenEventArgs e)
