@@ -424,6 +424,9 @@ namespace Ec2Config.LegacyConfiguration.Services.HandleUserData
             var refTime = DateTime.Now;
             string stdoutContent = string.Empty;
             string stderrContent = string.Empty;
+            var errorStream = proc.StandardError;
+            var stderrReader = new Thread(() => stderrContent = errorStream.ReadToEnd());
+            stderrReader.Start();
 
             while (!proc.HasExited)
             {
@@ -439,13 +442,12 @@ namespace Ec2Config.LegacyConfiguration.Services.HandleUserData
 
                 // Read any output before it gets bigger than process I/O buffer (buffer size is like 64k)
                 stdoutContent += proc.StandardOutput.ReadToEnd();
-                stderrContent += proc.StandardError.ReadToEnd();
             }
 
             // The final reads pick up output written after the last loop pass.
             proc.WaitForExit();
 
-            stderrContent += proc.StandardError.ReadToEnd();
+            stderrReader.Join();
             stdoutContent += proc.StandardOutput.ReadToEnd();
 
             LogToConsole(string.Format("Message: ExitCode of User Data with PID: {0} is {1}", proc.Id, proc.ExitCode));
