@@ -200,11 +200,11 @@ namespace Amazon.ZalraLor.Config.ConsoleLogger
                 LogWriter.Instance().WriteToLog(String.Format("Starting execution of script '{0}'.", scriptPath));
                 ScriptResult result = ScriptRunner.RunPowerShellScript("DiscoverConsolePort.ps1");
 
-                // Only the start is anchored, so output such as "COM3 extra" passes and the whole
-                // trimmed output is used as the name.
+                // Only the start is anchored, so output such as "COM3 extra" passes and only the
+                // matched port name is used.
                 if (Regex.IsMatch(result.Output.Trim(), @"^COM\d{1,}"))
                 {
-                    comPort = result.Output.Trim();
+                    comPort = Regex.Match(result.Output.Trim(), @"^COM\d{1,}").Value;
                 }
                 else
                 {
