@@ -198,18 +198,22 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
                             {
                                 this.log.DebugFormat("Processing documentId {0}", documentId);
                                 FrameworkEvents.HardStopCancellationToken.ThrowIfCancellationRequested();
-                                if (documentTasks.ContainsKey(documentId))
+                                DocumentTask documentTask;
+                                lock (this.documentTaskLockObject)
                                 {
-                                    this.log.DebugFormat("Document Task {0} is already submitted for processing.", documentId);
-                                    continue;
-                                }
+                                    if (documentTasks.ContainsKey(documentId))
+                                    {
+                                        this.log.DebugFormat("Document Task {0} is already submitted for processing.", documentId);
+                                        continue;
+                                    }
 
-                                this.log.DebugFormat("Document Task {0} is being submitted for processing.", documentId);
-                                // The task is registered before it runs or is scheduled, so the
-                                // Quartz job adapter can look it up by id and CancelDocument can
-                                // reach it.
-                                var documentTask = new DocumentTask(documentId);
-                                this.documentTasks.Add(documentId, documentTask);
+                                    this.log.DebugFormat("Document Task {0} is being submitted for processing.", documentId);
+                                    // The task is registered before it runs or is scheduled, so the
+                                    // Quartz job adapter can look it up by id and CancelDocument can
+                                    // reach it.
+                                    documentTask = new DocumentTask(documentId);
+                                    this.documentTasks.Add(documentId, documentTask);
+                                }
 
                                 if (Constants.Instance.DocumentSerialExecutionMode)
                                 {
@@ -462,7 +466,11 @@ namespace Amazon.ZalraLor.Config.Internal.Execute
 
             // A snapshot is taken so the parallel loop does not enumerate the dictionary while
             // finishing tasks remove their entries.
-            var taskList = this.documentTasks.ToList();
+            List<KeyValuePair<string, DocumentTask>> taskList;
+            lock (this.documentTaskLockObject)
+            {
+                taskList = this.documentTasks.ToList();
+            }
 
             if (taskList.Any())
             {
