@@ -130,7 +130,7 @@ namespace Amazon.ZalraLor.Config.Internal.Metadata
             bool isSuccessful = false;
             HttpException lastException = null;
 
-            // Only HttpException triggers a retry. WebException and others propagate at once.
+            // HttpException and WebException trigger a retry. Other exceptions propagate at once.
             for (int index = 0; index < retries; index++)
             {
                 try
@@ -142,6 +142,11 @@ namespace Amazon.ZalraLor.Config.Internal.Metadata
                 {
                     isSuccessful = false;
                     lastException = exception;
+                }
+                catch (WebException exception)
+                {
+                    isSuccessful = false;
+                    lastException = new HttpException(exception.Message, exception);
                 }
                 if (isSuccessful)
                 {
@@ -214,7 +219,7 @@ namespace Amazon.ZalraLor.Config.Internal.Metadata
                     var webExceptionMessage = string.Format("WebException: fullMetadataUri: {0}", absoluteMetadataUri);
                     log.Error(webExceptionMessage, webException);
                     // WebException, which includes error status codes thrown by GetResponse, is
-                    // logged and rethrown without retry.
+                    // logged and rethrown. GetMetadataWithRetry retries it.
                     throw;
                 }
             }
