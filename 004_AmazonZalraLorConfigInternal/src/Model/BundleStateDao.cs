@@ -96,6 +96,7 @@ namespace Amazon.ZalraLor.Config.Internal.Model
         /// Persists the list of bundles.
         /// </summary>
         /// <param name="bundleStateFile"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Save(string bundleStateFile)
         {
             Guard.AgainstEmptyOrWhiteSpace(bundleStateFile, "bundleStateFile");
