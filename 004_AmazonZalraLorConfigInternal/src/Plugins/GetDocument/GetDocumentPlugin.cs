@@ -218,11 +218,12 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                                         currentInstanceDocument.DocumentId
                                     });
                                     log.Ec2Console(LoggingLevel.Warn, "Downloading config " + currentDocumentId.Value);
-                                    // The download must come before submit. DownloadConfiguration
-                                    // records the new id only after the download succeeds, so a
-                                    // failed download is retried on the next poll.
+                                    // The download must come before submit. The new id is recorded
+                                    // only after both the download and the submit succeed, so a
+                                    // failed attempt is retried on the next poll.
                                     DownloadConfiguration(currentDocumentId);
                                     SubmitConfiguration(currentDocumentId, reapply);
+                                    currentInstanceDocument.SetDocumentId(currentDocumentId.Value);
                                     log.Debug("New config file successfully downloaded and submitted for processing.");
                                 }
                                 else if (reapply)
@@ -306,13 +307,9 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
             }
         }
 
-        /// <summary>
-        /// The id is recorded only when DownloadDocument returns without throwing.
-        /// </summary>
         internal void DownloadConfiguration(Optional<string> configId)
         {
             desiredStateDocument.DownloadDocument(configId.Value);
-            currentInstanceDocument.SetDocumentId(configId.Value);
         }
 
         internal void SubmitConfiguration(Optional<string> configId, bool reapply = false)
