@@ -42,18 +42,21 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
         {
             Guard.AgainstEmptyOrWhiteSpace(documentId, "documentId");
 
-            if (todoDocuments.ContainsKey(documentId))
+            lock (lockObject)
             {
-                log.InfoFormat("Cancelling todo document {0} from processing.", documentId);
-                MoveFromTodoToCompleted(documentId);
-            }
+                if (todoDocuments.ContainsKey(documentId))
+                {
+                    log.InfoFormat("Cancelling todo document {0} from processing.", documentId);
+                    MoveFromTodoToCompleted(documentId);
+                }
 
-            // This is checked independently, so an id present in both lists is cancelled from
-            // both.
-            if (currentDocuments.ContainsKey(documentId))
-            {
-                log.InfoFormat("Cancelling current document {0} from processing.", documentId);
-                MoveFromCurrentToCompleted(documentId);
+                // This is checked independently, so an id present in both lists is cancelled from
+                // both.
+                if (currentDocuments.ContainsKey(documentId))
+                {
+                    log.InfoFormat("Cancelling current document {0} from processing.", documentId);
+                    MoveFromCurrentToCompleted(documentId);
+                }
             }
         }
 
@@ -399,8 +402,11 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
             FileUtils.EnsureDirectoryExists(Constants.Instance.DocumentTodo);
             var documentPath = GetDocumentPath(documentId, DocumentRepositoryType.Todo);
             File.WriteAllText(documentPath, JsonConvert.SerializeObject(documentDto, Formatting.Indented));
-            todoDocuments.Add(documentId, todoDocuments.Count);
-            documentAndItsStatus.Add(documentId, DocumentRepositoryType.Todo);
+            lock (lockObject)
+            {
+                todoDocuments.Add(documentId, todoDocuments.Count);
+                documentAndItsStatus.Add(documentId, DocumentRepositoryType.Todo);
+            }
             log.DebugFormat("worker Document={0} submitted for processing at {1}", documentId,
                     documentPath);
             SignalToProcessDocument();
