@@ -11,7 +11,7 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
 {
     /// <summary>
     /// Static file helpers for plugin bundles. Most return false or log on failure instead of
-    /// throwing; Delete, EnsureDirectoryExists, GetFiles and ReadAllText let exceptions through.
+    /// throwing; Delete, EnsureDirectoryExists, GetFiles, ReadAllText and SecureFolder let exceptions through.
     /// </summary>
     public class FileUtils
     {
@@ -134,8 +134,8 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
         /// <param name="path">Folder to be secured</param>
         public static void SecureFolder(string path)
         {
-            // Any failure after this point is logged and swallowed, so callers cannot tell whether
-            // the folder was secured.
+            // Any failure after this point is logged and rethrown, so callers know the folder was
+            // not secured.
             Guard.AgainstEmptyOrWhiteSpace(path);
             EnsureDirectoryExists(path);
             Log.DebugFormat("Logging ACLs before securing the path: {0}", path);
@@ -205,6 +205,7 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
             catch (Exception e)
             {
                 Log.ErrorFormat("Encountered an unexpected error while securing the path. Details:Message{0}", e.Message);
+                throw;
             }
             Log.DebugFormat("Logging Acls after securing path: {0}", path);
             LogAclRules(path);
