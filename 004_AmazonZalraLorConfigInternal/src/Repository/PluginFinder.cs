@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
 using Amazon.ZalraLor.Config.Contracts;
@@ -266,9 +267,14 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
             X509Certificate2 certificate;
             try
             {
-                // Reads the Authenticode signer certificate only. It does not check that the file
-                // hash matches the signature.
+                // Reads the Authenticode signer certificate. The file hash is checked against the
+                // signature separately below.
                 certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(localPathToFileToBeVerified));
+                if (!HasIntactSignature(localPathToFileToBeVerified))
+                {
+                    log.Debug("Marking assembly as not having trusted certificate");
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -306,6 +312,52 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
                 log.Error("Chain Not Valid");
 
             return chainBuilded;
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string FilePath;
+            public IntPtr FileHandle = IntPtr.Zero;
+            public IntPtr KnownSubject = IntPtr.Zero;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustData
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr PolicyCallbackData = IntPtr.Zero;
+            public IntPtr SipClientData = IntPtr.Zero;
+            public int UiChoice = 2; // no UI
+            public int RevocationChecks = 0; // revocation is checked by the chain
+            public int UnionChoice = 1; // file
+            public IntPtr FileInfoPtr = IntPtr.Zero;
+            public int StateAction = 0;
+            public IntPtr StateData = IntPtr.Zero;
+            public string UrlReference = null;
+            public int ProvFlags = 0;
+            public int UiContext = 0;
+        }
+
+        [DllImport("wintrust.dll", ExactSpelling = true, SetLastError = false, CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, WinTrustData data);
+
+        private static bool HasIntactSignature(string path)
+        {
+            var fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WinTrustFileInfo { FilePath = path }, fileInfoPtr, false);
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, new WinTrustData { FileInfoPtr = fileInfoPtr }) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfoPtr, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfoPtr);
+            }
         }
 
         public void InitializeLogging()
