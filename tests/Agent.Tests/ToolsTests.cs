@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Tools.Execute;
 using Amazon.ZalraLor.Config.Tools.Execute.ThreadPool;
 using Amazon.ZalraLor.Config.Tools.Execute.Timer;
@@ -36,6 +37,31 @@ namespace Agent.Tests
             run.Start();
             Assert.True(run.Join(10000));
             Assert.Equal(new[] { "a", "b", "c" }, order);
+        }
+
+        private class FailingStartRunner : IJobRunner<string>
+        {
+            public event JobRunnerCompletedEventHandler<string> JobCompleted;
+            public void Start() { throw new InvalidOperationException("cannot start"); }
+            public void Stop(StopType stopType) { }
+        }
+
+        [Fact]
+        public void JobWhoseStartFailsIsDoneAndItsDependentsRun()
+        {
+            var graph = new DirectedGraph<string>(new[] { "a", "b" });
+            graph.AddEdge("b", "a");
+            var schedules = new Dictionary<string, JobSchedule> { { "a", JobSchedule.OneTime() }, { "b", JobSchedule.OneTime() } };
+            var ran = new List<string>();
+            var scheduler = new DependentJobsScheduler<string>(graph, schedules, t => new ThreadingTimerAdapter(t));
+            var runner = new ScheduledJobsRunner<string, string>(scheduler,
+                id => id == "a" ? (IJobRunner<string>) new FailingStartRunner() : new AsyncJobRunner<string>(pool, () => { lock (ran) ran.Add(id); return id; }, null, null),
+                null);
+
+            var run = new Thread(runner.RunJobs);
+            run.Start();
+            Assert.True(run.Join(10000));
+            Assert.Equal(new[] { "b" }, ran);
         }
 
         [Fact]

@@ -65,13 +65,13 @@ namespace Amazon.ZalraLor.Config.Tools.Execute
                     // try to run a plugin. could throw
                     try
                     {
-                        // A failing Start is only logged; the loop carries on with the remaining
-                        // jobs.
+                        // A failing Start is logged and reported as done; the loop carries on with
+                        // the remaining jobs.
                         jobRunner.Start();
                     }
                     catch (Exception e)
                     {
-                        Log.Error("", e);
+                        PostExecuteCallback(jobRunner, jobData, e);
                     }
                 }
 
