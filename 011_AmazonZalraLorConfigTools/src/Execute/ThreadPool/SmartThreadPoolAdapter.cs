@@ -49,7 +49,7 @@ namespace Amazon.ZalraLor.Config.Tools.Execute.ThreadPool
                                                              var timer = new ThreadingTimerAdapter(timeoutInMillis);
                                                              // The handler reads jobDataResult when it fires, not
                                                              // when it is attached, so it sees the value assigned
-                                                             // once QueueWorkItem has returned.
+                                                             // once QueueWorkItem has returned, or null before that.
                                                              timer.TimeElapsed += () => OnTimeout(timer, jobDataResult, timeoutAction);
                                                              timer.Start();
 
@@ -94,7 +94,7 @@ namespace Amazon.ZalraLor.Config.Tools.Execute.ThreadPool
 
             // The fallback is queued only while the job is still unfinished, and it runs alongside
             // the job rather than replacing it.
-            if (!workItemResult.IsCompleted)
+            if (workItemResult == null || !workItemResult.IsCompleted)
             {
                 threadPool.QueueWorkItem(() => Utils.RunSafe(timeoutAction, Log));
             }
