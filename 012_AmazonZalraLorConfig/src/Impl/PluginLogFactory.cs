@@ -24,11 +24,13 @@ namespace Amazon.ZalraLor.Config.Impl
 
         public ILogger GetPluginLogger(string pluginClassName)
         {
+            AddFileAppender(LogManager.GetLogger(pluginClassName), string.Format(PluginLogPathFormat, pluginClassName));
             return LogFactory.GetLogger(pluginClassName);
         }
 
         public ILogger GetPluginLogger(System.Type pluginClassType)
         {
+            AddFileAppender(LogManager.GetLogger(pluginClassType), string.Format(PluginLogPathFormat, pluginClassType.FullName));
             return LogFactory.GetLogger(pluginClassType);
         }
 
