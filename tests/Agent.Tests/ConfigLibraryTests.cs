@@ -15,6 +15,9 @@ namespace Agent.Tests
             Assert.Equal("0 0 3 * * ?", new Schedule().CrontabExpression);
             var schedule = new Schedule { FrequencyUnit = FrequencyUnit.Minutes, Frequency = 10 };
             Assert.StartsWith("0 */10 ", schedule.CrontabExpression);
+            // Every second week from the 14th: the second day is the 28th, not 0.
+            var fortnightly = new Schedule { FrequencyUnit = FrequencyUnit.Weeks, Frequency = 2, StartDateString = "2026-12-14T00:00:00" };
+            Assert.Equal("14,28", fortnightly.CrontabExpression.Split(' ')[3]);
         }
 
         [Theory]

@@ -574,7 +574,7 @@ namespace Amazon.ZalraLor.Config.Impl
 
             // Example: start day 10, frequency 2: 10 + 14 = 24, 24 % 28 = 24, giving "10,24".
             // Start day 20, frequency 2: 34 % 28 = 6, giving "6,20".
-            var endDay = (this.startDate.Day + number) % NumberOfDaysPerNominalMonth;
+            var endDay = ((this.startDate.Day + number - 1) % NumberOfDaysPerNominalMonth) + 1;
 
             var startDay = Math.Min(this.startDate.Day, endDay);
 
@@ -630,9 +630,9 @@ namespace Amazon.ZalraLor.Config.Impl
 
         private string GetWeekdaysExpressionForMonthlyRecurrence()
         {
-            // The week ordinal comes from the start day: day 1 to 6 gives #1, 7 to 13 #2, 14 to 20
-            // #3, 21 to 27 #4, and 28 wraps back to #1 through the modulo.
-            return string.Format(CultureInfo.InvariantCulture, "{0}#{1}", DayOfWeekToInt[this.daysOfWeek.Single()], (this.startDate.Day / 7 % 4) + 1);
+            // The week ordinal comes from the start day: day 1 to 7 gives #1, 8 to 14 #2, 15 to 21
+            // #3, 22 to 28 #4, and 29 onward wraps back to #1 through the modulo.
+            return string.Format(CultureInfo.InvariantCulture, "{0}#{1}", DayOfWeekToInt[this.daysOfWeek.Single()], ((this.startDate.Day - 1) / 7 % 4) + 1);
         }
 
         private string GetWeekdaysExpressionForWeeklyRecurrenceOnSingleWeekday()
