@@ -202,10 +202,11 @@ namespace Amazon.ZalraLor.Config.Plugins.Common.Impl {
         }
 
         public bool IsZipFile(string zipFileName) {
-            var zipFile = new ZipFile(zipFileName);
-            // FindFirstError stops testing at the first bad entry; the ZipFile is not disposed
-            // here.
-            return zipFile.TestArchive(true, TestStrategy.FindFirstError, null);
+            using (var zipFile = new ZipFile(zipFileName)) {
+                // FindFirstError stops testing at the first bad entry; the ZipFile is disposed
+                // afterwards.
+                return zipFile.TestArchive(true, TestStrategy.FindFirstError, null);
+            }
         }
 
         /// <summary>
