@@ -74,6 +74,12 @@ namespace Amazon.ZalraLor.Config.Plugins.Common.Impl
                 File.Delete(eTagFile);
                 throw;
             }
+            catch (IOException)
+            {
+                File.Delete(dest);
+                File.Delete(eTagFile);
+                throw;
+            }
 
             log.DebugFormat("Downloaded as http(s) file : {0} to {1}", source, dest);
             return DownloadResult.Updated(dest);
