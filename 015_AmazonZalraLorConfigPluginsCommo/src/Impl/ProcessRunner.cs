@@ -345,9 +345,10 @@ namespace Amazon.ZalraLor.Config.Plugins.Common.Impl
                             Error, e.GetType(), e.Message, Environment.NewLine);
                         log.DebugFormat(errorMessage);
 
-                        // Cancellation is recognised by the exception message text, not its type;
+                        // Cancellation is recognised by the exception type or its message text;
                         // the detailed message is replaced by a shorter one.
-                        if (e.Message.Contains(OperationCancelledExceptionMessage))
+                        if (e.GetBaseException() is OperationCanceledException ||
+                            e.Message.Contains(OperationCancelledExceptionMessage))
                         {
                             IsCancelled = true;
                             errorMessage = string.Format("{0} Failed to execute task.{1}",
