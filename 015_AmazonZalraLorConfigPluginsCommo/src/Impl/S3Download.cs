@@ -77,17 +77,18 @@ namespace Amazon.ZalraLor.Config.Plugins.Common.Impl
                 {
                     using (var response = s3Client.GetObject(request))
                     {
+                        // The ETag is written only after the body is complete, so a failed body write
+                        // leaves no ETag for a partial file. The error path deletes both files only for S3
+                        // exceptions.
+                        File.Delete(etagFilePath);
+                        response.WriteResponseStreamToFile(destinationFilePath);
+
                         // It is normal to have no etag returned, better to create no etag file
                         // than have it empty or null
                         if (!string.IsNullOrEmpty(response.ETag))
                         {
                             File.WriteAllText(etagFilePath, response.ETag); // never null or empty string
                         }
-
-                        // The ETag is written before the body, so a failed body write can leave an
-                        // ETag for a partial file. The error path deletes both files only for S3
-                        // exceptions.
-                        response.WriteResponseStreamToFile(destinationFilePath);
                     }
 
                 }
