@@ -332,8 +332,20 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CloudWatchLogs
                     {
                         Logger.LogDebugging("Invalid sequence token with uploading attempt being {0}", retryCount);
                         // Takes the new token straight from the stream. GetLogStream can return
-                        // null, and in that case this line throws NullReferenceException.
-                        sequenceId = this.GetSequenceToken(client, logGroupName, logStreamName);
+                        // null, and in that case the token becomes null.
+                        try
+                        {
+                            sequenceId = this.GetSequenceToken(client, logGroupName, logStreamName);
+                        }
+                        catch (Amazon.Runtime.AmazonServiceException lookupEx)
+                        {
+                            MarkImpairedIfAuthenticationError(lookupEx);
+                            Logger.LogWarning(
+                                "Unable to get the sequence token for the log stream '{0}' in the log group '{1}': {2}",
+                                logStreamName,
+                                logGroupName,
+                                lookupEx.Message);
+                        }
 
                         ++retryCount;
                         Thread.Sleep(_timeBetweenRetries);
@@ -525,7 +537,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CloudWatchLogs
         protected string GetSequenceToken(AmazonCloudWatchLogsClient client, string logGroupName, string logStreamName)
         {
             var logStream = this.GetLogStream(client, logGroupName, logStreamName);
-            return logStream.UploadSequenceToken;
+            return logStream == null ? null : logStream.UploadSequenceToken;
         }
 
         /// <summary>
