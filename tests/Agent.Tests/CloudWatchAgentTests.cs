@@ -84,9 +84,10 @@ namespace Agent.Tests
             RunAgent(json,
                 () => File.AppendAllText(file, stamp(0) + " started\n" + stamp(1) + " failed\n  at Main()\n" + stamp(2) + " done\n"),
                 () => events().Length >= 3);
+            // A line of three-byte characters passes the event size limit with fewer characters than the cut length.
             RunAgent(json,
-                () => File.AppendAllText(file, stamp(3) + " restarted\n"),
-                () => events().Length >= 4);
+                () => File.AppendAllText(file, stamp(3) + " restarted\n" + stamp(4) + " " + new string('\u20ac', 90000) + "\n"),
+                () => events().Length >= 5);
 
             var expected = new[]
             {
@@ -95,7 +96,8 @@ namespace Agent.Tests
                 stamp(2).Replace(' ', 'T') + ".000Z\tdone",
                 stamp(3).Replace(' ', 'T') + ".000Z\trestarted"
             };
-            Assert.Equal(expected, events());
+            Assert.Equal(expected, events().Take(4));
+            Assert.StartsWith(stamp(4).Replace(' ', 'T') + ".000Z\t\u20ac", events()[4]);
         }
     }
 }

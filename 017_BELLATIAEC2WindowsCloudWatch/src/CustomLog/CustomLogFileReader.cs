@@ -80,10 +80,9 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
                             _logger.LogDebugging("Reaching the single event size limit {0}, truncating this line", logEventSizeLimit);
                             string truncatedPostfix = "[truncated]";
                             // With the default 256K limit this keeps 262144 - 26 - 11 = 262107
-                            // characters. Substring assumes the line holds at least that many
-                            // characters, which holds only while the calculated size does not
-                            // exceed the character count.
-                            line = line.Substring(0, logEventSizeLimit - MessageSizeOverhead - truncatedPostfix.Length) + truncatedPostfix;
+                            // characters. The cut is capped at the line's character count, since a
+                            // multi-byte line can exceed the size limit with fewer characters.
+                            line = line.Substring(0, Math.Min(line.Length, logEventSizeLimit - MessageSizeOverhead - truncatedPostfix.Length)) + truncatedPostfix;
                             logSize = logSizeCalculator.CalculateLogSize(line);
                         }
 
