@@ -216,7 +216,8 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
                     _lastModifiedTimeRefresher.RefreshLastModifiedTimeInFolder(_folderPath, _filter);
                 }))
                 {
-                    Priority = ThreadPriority.Lowest
+                    Priority = ThreadPriority.Lowest,
+                    IsBackground = true
                 };
 
                 refreshTaskThread.Start();
