@@ -223,9 +223,9 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
             }
 
             var parentRegkey = Registry.LocalMachine.OpenSubKey(registryKeyFullPath, false);
-            // Opened read-only without a null check, so this assumes the subkey exists, which
-            // SetLogFileDirectory ensures.
-            string[] valueNames = parentRegkey.GetValueNames();
+            // Opened read-only; the subkey may be missing, for example after CleanUpStateData,
+            // in which case there are no entries.
+            string[] valueNames = parentRegkey != null ? parentRegkey.GetValueNames() : new string[0];
 
             var stateInfos = new StateInfo[valueNames.Length];
 
@@ -259,7 +259,10 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
                 timestamp = DateTimeOffset.Now;
                 _logger.LogDebugging("Use current time since there is no file updates latestReadTime");
             }
-            parentRegkey.Close();
+            if (parentRegkey != null)
+            {
+                parentRegkey.Close();
+            }
         }
 
     }
