@@ -32,7 +32,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.CustomLog
             // and line "12:00:01 Start", the index is 8, the timestamp part is "12:00:01 "
             // including the trailing space, and the message is "Start".
             int index = GetSplitIndexOfTimestampAndMessage(logLine, timeFormat);
-            string strTimestamp = logLine.Substring(0, index + 1);
+            string strTimestamp = logLine.Substring(0, Math.Min(index + 1, logLine.Length));
             if (logLine.Length > (index + 1))
             {
                 // Index 0 comes from a line whose first character is the split space. The whole
