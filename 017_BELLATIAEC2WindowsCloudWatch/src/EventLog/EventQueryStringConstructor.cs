@@ -81,7 +81,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.EventLog
             return this.CreateGenericQueryString(logName, level, systemTemplate);
         }
 
-        public int LogQuerySizeLimit { get; set; }
+        public int LogQuerySizeLimit { get { return this.logQuerySizeLimit; } set { this.logQuerySizeLimit = value; } }
 
         private int logQuerySizeLimit = 10000;
         private string CreateGenericQueryString(string logName, string level, string template)
