@@ -38,10 +38,10 @@ namespace BELLATIA.EC2.Windows.CloudWatch.IisLog
         public override void GetLogData(IContext context)
         {
             IEnumerable<ILogData> iisLogEvents = null;
-            // May return null when the directory is missing or unreadable, in which case Cast
-            // throws here.
+            // May return null when the directory is missing or unreadable, in which case no
+            // data is reported.
             iisLogEvents = _iisLogReaderHelper.Read(LogDirectoryPath, Id, _timestampTracker);
-            context.Engine.DataProcessed(context, Id, iisLogEvents.Cast<IData>());
+            context.Engine.DataProcessed(context, Id, (iisLogEvents ?? Enumerable.Empty<ILogData>()).Cast<IData>());
         }
 
         /// <summary>
