@@ -99,6 +99,10 @@ namespace BELLATIA.EC2.Windows.CloudWatch.IisLog
                     {
                         _logger.LogError("The file name {0} exceed the system-defined maximum length.For example, on Windows-based platforms, paths must be less than 248 characters and file names must be less than 260 characters: {1}", file.FullName, e.Message);
                     }
+                    catch (FormatException e)
+                    {
+                        _logger.LogError("IIS log file {0} holds a malformed record: {1}", file.FullName, e.Message);
+                    }
                     catch (Exception e)
                     {
                         _logger.LogError("Exception occurred: {0}", e.Message);
