@@ -47,7 +47,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                 string statusKeyHierarchy = string.Format(@"Software\Amazon\EC2Config\PlugIns");
                 var key = Registry.LocalMachine.OpenSubKey(statusKeyHierarchy, true);
                 key.DeleteSubKeyTree("CloudWatch");
-                _key = null;
+                _key = CreateKeyHierarchy();
             }
         }
 
