@@ -22,7 +22,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
 
         private const string FileName = "EC2Config.InstanceDocument.xml";
 
-        private volatile Optional<string> currentDocumentId = new Optional<string>((string)null);
+        private volatile Optional<string> currentDocumentId = new Optional<string>(null);
 
         private readonly object lockObject = new object();
 
@@ -34,8 +34,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                 // The check inside the lock stops two threads from both loading the file.
                 if (!currentDocumentId.HasValue && File.Exists(FilePath))
                 {
-                    object obj = lockObject;
-                    Monitor.Enter(obj);
+                    Monitor.Enter(lockObject);
                     try
                     {
                         if (!currentDocumentId.HasValue)
@@ -55,7 +54,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                     }
                     finally
                     {
-                        Monitor.Exit(obj);
+                        Monitor.Exit(lockObject);
                     }
                 }
                 return currentDocumentId;
@@ -73,8 +72,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
         public void SetDocumentId(string documentId)
         {
             Guard.AgainstEmptyOrWhiteSpace(documentId, "currentDocumentId");
-            object obj = lockObject;
-            Monitor.Enter(obj);
+            Monitor.Enter(lockObject);
             try
             {
                 // Writing the same id again skips the file write.
@@ -86,10 +84,8 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                         {
                             Directory.CreateDirectory(Constants.Instance.DocumentState);
                         }
-                        XDocument xDocument = new XDocument(new XDeclaration("1.0", Encoding.UTF8.ToString(), "yes"), new object[]
-                        {
-                            new XElement(RootNodeName, new XElement(DocumentIdName, documentId))
-                        });
+                        XDocument xDocument = new XDocument(new XDeclaration("1.0", Encoding.UTF8.ToString(), "yes"),
+                            new XElement(RootNodeName, new XElement(DocumentIdName, documentId)));
                         xDocument.Save(CurrentInstanceDocument.FilePath);
                     }
                     catch (IOException exception)
@@ -103,7 +99,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
             }
             finally
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
     }

@@ -38,10 +38,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
             Guard.AgainstEmptyOrWhiteSpace(documentName, "documentName");
             try
             {
-                Log.InfoFormat("Downloading document '{0}'", new object[]
-                {
-                    documentName
-                });
+                Log.InfoFormat("Downloading document '{0}'", documentName);
                 // The document body and its parameter values are fetched in two separate calls,
                 // both keyed by the same name.
                 string document = ssmAdapter.GetDocument(documentName);

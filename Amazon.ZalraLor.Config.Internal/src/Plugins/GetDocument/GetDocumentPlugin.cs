@@ -94,10 +94,7 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
             Guard.AgainstNull(applyContext.Scheduler, "context.Scheduler");
             try
             {
-                log.InfoFormat("Apply called - scheduling recurring configuration update check to run every {0} minutes.", new object[]
-                {
-                    UpdateFrequencyMinutes
-                });
+                log.InfoFormat("Apply called - scheduling recurring configuration update check to run every {0} minutes.", UpdateFrequencyMinutes);
                 ISchedule schedule = new Amazon.ZalraLor.Config.Impl.Schedule()
                 {
                     CrontabExpression = string.Format("{0} */{1} * * * ?", DateTime.Now.Second, UpdateFrequencyMinutes)
@@ -202,21 +199,14 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                             // still counts and later polls get jitter.
                             firstPollCompleted = true;
                             Optional<string> currentDocumentId = desiredStateDocument.GetCurrentDocumentId();
-                            log.DebugFormat("Associated configId for this instance is '{0}'", new object[]
-                            {
-                                currentDocumentId
-                            });
+                            log.DebugFormat("Associated configId for this instance is '{0}'", currentDocumentId);
                             // When nothing is associated, nothing happens and the run still
                             // reports success.
                             if (currentDocumentId.HasValue)
                             {
                                 if (!currentDocumentId.Equals(currentInstanceDocument.DocumentId))
                                 {
-                                    log.InfoFormat("DocumentId has changed, downloading associated config '{0}', old config '{1}'", new object[]
-                                    {
-                                        currentDocumentId.Value,
-                                        currentInstanceDocument.DocumentId
-                                    });
+                                    log.InfoFormat("DocumentId has changed, downloading associated config '{0}', old config '{1}'", currentDocumentId.Value, currentInstanceDocument.DocumentId);
                                     log.Ec2Console(LoggingLevel.Warn, "Downloading config " + currentDocumentId.Value);
                                     // The download must come before submit. The new id is recorded
                                     // only after both the download and the submit succeed, so a
@@ -247,30 +237,28 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
                         }
                         catch (Exception ex)
                         {
-                            string text = ex.Message;
+                            string errorMessage = ex.Message;
                             if (ex is AmazonServiceException)
                             {
                                 AmazonServiceException amazonServiceException = ex as AmazonServiceException;
-                                text = string.Format("{0}, RequestId={1},ErrorCode={2},ErrorType={3},StatusCode={4} ", new object[]
-                                {
-                                    text,
+                                errorMessage = string.Format("{0}, RequestId={1},ErrorCode={2},ErrorType={3},StatusCode={4} ",
+                                    errorMessage,
                                     amazonServiceException.RequestId,
                                     amazonServiceException.ErrorCode,
                                     amazonServiceException.ErrorType,
-                                    amazonServiceException.StatusCode
-                                });
+                                    amazonServiceException.StatusCode);
                             }
                             result = new Result()
                             {
                                 Status = ResultStatus.Failed,
-                                ResultStandardOut = string.Format("{0}", text)
+                                ResultStandardOut = errorMessage
                             };
-                            log.Error(text, ex);
+                            log.Error(errorMessage, ex);
                             // Only the first failure in a run of failures goes to the console.
                             // Repeated failures go only to the log.
                             if (logExceptionToConsole)
                             {
-                                log.Ec2Console(LoggingLevel.Exception, text);
+                                log.Ec2Console(LoggingLevel.Exception, errorMessage);
                                 logExceptionToConsole = false;
                             }
                         }
@@ -298,12 +286,9 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
             if (EnableJitter)
             {
                 // Waits a random 0 to 119999 ms, which blocks this thread for up to two minutes.
-                int num = GetDocumentPlugin.RandomNumber.Next(0, Convert.ToInt32(TimeSpan.FromMinutes(2.0).TotalMilliseconds));
-                log.DebugFormat("GetDocumentPlugin : Introducing random delay {0} milliseconds before polling.", new object[]
-                {
-                    num
-                });
-                Thread.Sleep(TimeSpan.FromMilliseconds((double)num));
+                int delayInMilliseconds = GetDocumentPlugin.RandomNumber.Next(0, Convert.ToInt32(TimeSpan.FromMinutes(2.0).TotalMilliseconds));
+                log.DebugFormat("GetDocumentPlugin : Introducing random delay {0} milliseconds before polling.", delayInMilliseconds);
+                Thread.Sleep(TimeSpan.FromMilliseconds(delayInMilliseconds));
             }
         }
 
