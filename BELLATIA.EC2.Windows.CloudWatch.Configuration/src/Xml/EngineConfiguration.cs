@@ -67,7 +67,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch.Configuration.Xml
                 return DefaultPollInterval;
             }
 
-            return TimeSpan.FromSeconds((double)pollIntervalSeconds);
+            return TimeSpan.FromSeconds(pollIntervalSeconds);
         }
 
         private IFlowDefinitions ReadFlows(XElement flows)
