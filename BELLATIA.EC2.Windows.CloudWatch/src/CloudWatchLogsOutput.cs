@@ -211,7 +211,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
                 }
                 // the batch is smaller than CWL's limit which is checked above - add
                 // the message to the batch.
-                if (messageByteSize < 1048576)
+                if (messageByteSize < CloudWatchLogsConstants.MaxBatchByteSize)
                 {
                     uploadBatch.Add(logDataItem);
                     batchByteSize += messageByteSize;
@@ -256,7 +256,7 @@ namespace BELLATIA.EC2.Windows.CloudWatch
             // 1048576 bytes.
             if (uploadBatch.Count >= 9999)
                 return false;
-            if (batchByteSize + messageByteSize >= 1048576)
+            if (batchByteSize + messageByteSize >= CloudWatchLogsConstants.MaxBatchByteSize)
                 return false;
             // Measured from the first entry of the batch; with sorted input this is the widest
             // span within the batch.

@@ -508,7 +508,7 @@ namespace Ec2Config.LegacyConfiguration
 
                 LogIt(ConfigConstants.WindowsReadyMessage);
                 WriteToConsole("Message: " + ConfigConstants.WindowsReadyMessage, true);
-                WriteToEventLog(EventLogEntryType.Information, ConfigConstants.WindowsReadyMessage, 5000);
+                WriteToEventLog(EventLogEntryType.Information, ConfigConstants.WindowsReadyMessage, Ec2EventLog.WindowsReadyEventId);
 
                 ConfigServiceInstance.Instance.ConfigurationComplete = true;
                 Ec2ConfigServiceEvent.Publish(Ec2ConfigServiceEventType.ConfigurationComplete, ConfigServiceInstance.Instance.Id, ConfigConstants.WindowsReadyMessage);

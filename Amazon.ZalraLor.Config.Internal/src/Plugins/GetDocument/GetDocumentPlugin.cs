@@ -61,9 +61,9 @@ namespace Amazon.ZalraLor.Config.Internal.Plugins.GetDocument
         {
             get
             {
-                if (GetDocumentPlugin.updateFrequencyMinutes == 0)
+                if (GetDocumentPlugin.updateFrequencyMinutes == UninitializedMinutes)
                 {
-                    GetDocumentPlugin.updateFrequencyMinutes = Constants.AppConfigFindInteger("SsmPollFrequencyMinutes", 5, 5, 1440);
+                    GetDocumentPlugin.updateFrequencyMinutes = Constants.AppConfigFindInteger(UpdateFrequencyKey, DefaultUpdateFrequencyMinutes, MinUpdateFrequencyMinutes, MaxUpdateFrequencyMinutes);
                 }
                 return GetDocumentPlugin.updateFrequencyMinutes;
             }
