@@ -649,7 +649,7 @@ namespace Amazon.ZalraLor.Config.Impl
                 case 2:
                     // Picks alternate weeks by where the start day falls in a 14-day cycle; for
                     // Monday starting on day 3, this gives "2#1,2#3".
-                    format = (this.startDate.Day % 14 < 7) ?
+                    format = ((this.startDate.Day - 1) % 14 < 7) ?
                         "{0}#1,{0}#3" : "{0}#2,{0}#4";
                     break;
 
@@ -660,7 +660,7 @@ namespace Amazon.ZalraLor.Config.Impl
                 case NumberOfWeeksPerNominalMonth:
                     // Braces are doubled so the outer format keeps a {0} placeholder for the
                     // weekday; start day 15 yields "{0}#3".
-                    format = string.Format(CultureInfo.InvariantCulture, "{{0}}#{0}", ((this.startDate.Day / 7) % 4) + 1);
+                    format = string.Format(CultureInfo.InvariantCulture, "{{0}}#{0}", ((this.startDate.Day - 1) / 7 % 4) + 1);
                     break;
             }
 
