@@ -5,6 +5,7 @@ using Amazon.ZalraLor.Config.Impl;
 using Amazon.ZalraLor.Config.Plugins.Common.Impl;
 using Amazon.ZalraLor.Config.Plugins.EC2Update.Common.Interfaces;
 using Amazon.ZalraLor.Config.Plugins.EC2Update.Common.Model;
+using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -22,8 +23,18 @@ namespace Agent.Tests
             public string UpdatesDownloadDirectory { get { return null; } }
             public string EC2ConfigPackage { get { return "EC2Config"; } }
             public string EC2ConfigUpdaterPackage { get { return "EC2ConfigUpdater"; } }
-            public bool EnableCertificateValidation { get { return false; } }
+            public bool EnableCertificateValidation { get; set; }
             public string InstanceRegion { get; set; }
+        }
+
+        private class SecurityService : ISecurityService
+        {
+            public bool Valid;
+
+            public ReturnResult ValidateCertificate(string source)
+            {
+                return Valid ? ReturnResult.Succeeded() : ReturnResult.Failed(UpdateErrorCode.ErrorInvalidCertificate, "{0} is not signed", source);
+            }
         }
 
         private const string Package =
@@ -56,6 +67,30 @@ namespace Agent.Tests
             var broken = manager.DownloadAndValidateManifest(WriteManifest("{\"Name\":\"EC2Config\"}"));
             Assert.False(broken.IsSuccessful);
             Assert.Contains("Failed to parse Manifest file", broken.AllMessages());
+        }
+
+        [Fact]
+        public void PackageIsExtractedOnlyWhenItsSignatureIsValid()
+        {
+            var zip = Path.Combine(Path.GetTempPath(), "package-" + Guid.NewGuid().ToString("N") + ".zip");
+            using (var archive = ZipFile.Create(zip))
+            {
+                archive.BeginUpdate();
+                archive.Add(new FrameworkTests.StringDataSource("agent"), "agent.txt");
+                archive.CommitUpdate();
+            }
+            var destination = zip + ".extracted";
+            var security = new SecurityService();
+            var validating = new ExternalResourceManager(new Artifact(LogFactory.GetLogger(typeof(EC2UpdateTests))),
+                security, new ConfigManager { EnableCertificateValidation = true });
+
+            var refused = validating.DownloadPackageAndValidCertificate(new Uri(zip).AbsoluteUri, destination, null);
+            Assert.Equal(UpdateErrorCode.ErrorInvalidCertificate, refused.ErrorCodes.Single());
+            Assert.False(File.Exists(Path.Combine(destination, "agent.txt")));
+
+            security.Valid = true;
+            Assert.True(validating.DownloadPackageAndValidCertificate(new Uri(zip).AbsoluteUri, destination, null).IsSuccessful);
+            Assert.Equal("agent", File.ReadAllText(Path.Combine(destination, "agent.txt")));
         }
 
         [Fact]

@@ -109,11 +109,17 @@ namespace Amazon.ZalraLor.Config.Plugins.EC2Update.Common.Model
         }
 
         /// <summary>
-        /// Download package from the source to the destination
+        /// Download package from the source, validate its digital signature when certificate validation is
+        /// enabled, and extract it to the destination
         /// </summary>
         public ReturnResult DownloadPackageAndValidCertificate(string source, string destination, string sourceHash)
         {
             var downloadResult = DownloadSource(source, sourceHash);
+            if (downloadResult.IsSuccessful && configManager.EnableCertificateValidation)
+            {
+                downloadResult.CombineWith(securityService.ValidateCertificate(downloadResult.Data));
+            }
+
             if (downloadResult.IsSuccessful)
             {
                 downloadResult.CombineWith(UnzipPackage(downloadResult.Data, destination));
