@@ -137,7 +137,7 @@ namespace Agent.Tests
                 using (var archive = ZipFile.Create(zip))
                 {
                     archive.BeginUpdate();
-                    archive.AddDirectory("bin");
+                    archive.Add(typeof(SleepPlugin).Assembly.Location, "Agent.Tests.dll");
                     archive.CommitUpdate();
                 }
                 var framework = Launch(data);

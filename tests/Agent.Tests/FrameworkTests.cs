@@ -85,33 +85,45 @@ namespace Agent.Tests
             Assert.False(File.Exists(repository.GetDocumentPath("doc1", DocumentRepositoryType.Todo)));
         }
 
+        private static Result ApplyBundle(string action, string name, string zip)
+        {
+            var configuration = new JArray(new JObject
+            {
+                { "action", action }, { "name", name }, { "version", "1.2.0" }, { "source", zip }
+            }).ToString();
+            return new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
+                new PluginArgs { PluginConfiguration = configuration });
+        }
+
         [Fact]
         public void Ec2SPluginInstallsBundleZipGivenByLocalPath()
         {
+            var empty = Path.Combine(dataDirectory, "empty.zip");
             var zip = Path.Combine(dataDirectory, "bundle.zip");
-            using (var archive = ZipFile.Create(zip))
-            {
-                archive.BeginUpdate();
-                archive.Add(new StringDataSource("plugin content"), "readme.txt");
-                archive.CommitUpdate();
-            }
-            new BundleRepository();
-            var configuration = new JArray(new JObject
-            {
-                { "action", "Install" }, { "name", "TestBundle" }, { "version", "1.2.0" }, { "source", zip }
-            }).ToString();
+            foreach (var path in new[] { empty, zip })
+                using (var archive = ZipFile.Create(path))
+                {
+                    archive.BeginUpdate();
+                    archive.Add(new StringDataSource("plugin content"), "readme.txt");
+                    if (path == zip)
+                        archive.Add(typeof(SleepPlugin).Assembly.Location, "Agent.Tests.dll");
+                    archive.CommitUpdate();
+                }
+            var repository = new BundleRepository();
 
-            var result = new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
-                new PluginArgs { PluginConfiguration = configuration });
-
+            var result = ApplyBundle("Install", "TestBundle", zip);
             Assert.True(ResultStatus.Success == result.Status, result.ResultStandardOut);
             Assert.Equal("plugin content", File.ReadAllText(Path.Combine(Constants.Instance.BundlesDirectory, "TestBundle", "1.2.0", "readme.txt")));
+            PluginStateDto plugin;
+            Assert.True(repository.TryGetPlugin("test:sleep", out plugin));
 
-            // A name shorter than five characters fails validation.
-            configuration = configuration.Replace("TestBundle", "Tiny");
-            result = new Ec2SPlugin().Apply(new PluginApplyContext { Log = LogFactory.GetLogger(typeof(FrameworkTests)) },
-                new PluginArgs { PluginConfiguration = configuration });
-            Assert.Equal(ResultStatus.Failed, result.Status);
+            // Disabling the bundle takes its plug-ins out of the active ones.
+            Assert.Equal(ResultStatus.Success, ApplyBundle("Disable", "TestBundle", zip).Status);
+            Assert.False(repository.TryGetPlugin("test:sleep", out plugin));
+
+            // A bundle without a plug-in assembly, and a name shorter than five characters, fail validation.
+            Assert.Equal(ResultStatus.Failed, ApplyBundle("Install", "EmptyBundle", empty).Status);
+            Assert.Equal(ResultStatus.Failed, ApplyBundle("Install", "Tiny", zip).Status);
         }
 
         [Fact]
@@ -142,7 +154,7 @@ namespace Agent.Tests
             }
         }
 
-        private class StringDataSource : IStaticDataSource
+        internal class StringDataSource : IStaticDataSource
         {
             private readonly string text;
 

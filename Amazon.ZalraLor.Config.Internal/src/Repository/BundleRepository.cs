@@ -150,6 +150,15 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
             lock (SyncRoot)
             {
                 activeBundlesByName.Remove(bundle.Name);
+                if (refreshPlugins)
+                {
+                    // Remove the plugins found in the bundle's install folder from active plugins
+                    var installDir = bundle.GetInstallDir() + Path.DirectorySeparatorChar;
+                    foreach (var name in activePluginsByName.Where(p => p.Value.AssemblyPath.StartsWith(installDir)).Select(p => p.Key).ToList())
+                    {
+                        activePluginsByName.Remove(name);
+                    }
+                }
                 return true;
             }
         }
@@ -508,7 +517,7 @@ namespace Amazon.ZalraLor.Config.Internal.Repository
         {
             Guard.AgainstNull(bundle, "bundle");
 
-            Guard.AgainstFalse(FindPlugins(new[] {bundle.BundleStateDto}).Select(p => p.Value.Values.Count).Any(),
+            Guard.AgainstFalse(PluginFinder.Search(bundle.StageDirectory, Constants.Instance.FindPluginsInSeparateAppDomain).Any(p => p.Value.Values.Count > 0),
                 "bundle must have atleast one valid sponsoring assembly");
         }
 
