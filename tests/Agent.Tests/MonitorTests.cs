@@ -93,7 +93,7 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void StateFileRoundTripAndDefaultWhenMissing()
+        public void StateFileRoundTripAndDefaultWhenMissingOrUnreadable()
         {
             lock (Dir)
             {
@@ -112,6 +112,10 @@ namespace Agent.Tests
 
                 Assert.Equal(4, dao.Config.Services.Single().StartAttemptCount);
                 Assert.Equal(window, dao.Config.Services.Single().HourIntervalTime);
+
+                File.WriteAllText(path, "{\"Services\":[{\"ServiceName\":");
+                dao.LoadConfig(path);
+                Assert.Equal(0, dao.Config.Services.Single().StartAttemptCount);
             }
         }
     }

@@ -57,8 +57,8 @@ namespace Amazon.ZalraLor.Config.Monitor.Model
         }
 
         /// <summary>
-        /// A missing file gives a default config in memory only. Nothing is written until
-        /// SaveConfig runs.
+        /// A missing file, or one that holds no readable config, gives a default config in memory
+        /// only. Nothing is written until SaveConfig runs.
         /// </summary>
         public void LoadConfig(string configFilePathName)
         {
@@ -73,7 +73,21 @@ namespace Amazon.ZalraLor.Config.Monitor.Model
                     return;
                 }
 
-                configDto = JsonConvert.DeserializeObject<ConfigDto>(File.ReadAllText(configFilePathName));
+                try
+                {
+                    configDto = JsonConvert.DeserializeObject<ConfigDto>(File.ReadAllText(configFilePathName));
+                }
+                catch (JsonException ex)
+                {
+                    Log.Error("Config file can't be read", ex);
+                    configDto = null;
+                }
+
+                if (configDto == null)
+                {
+                    Log.Debug("Config file holds no config. Creating a default one");
+                    GetDefaultConfig(configFilePathName);
+                }
             }
         }
 
