@@ -182,11 +182,11 @@ namespace BELLATIA.EC2.Windows.CloudWatch
         {
             try
             {
-                // Contexts are rebuilt on every Start call, even when the thread already exists,
-                // so each context's progress count starts fresh.
-                CreateAllContext();
                 if (_engineThread == null)
                 {
+                    // Contexts are built only with a new thread, so a Start while the engine runs
+                    // leaves the flows in flight alone.
+                    CreateAllContext();
                     _engineThread = new Thread(StartAndRunAllFlows)
                                         {
                                             Priority = ThreadPriority.Lowest,

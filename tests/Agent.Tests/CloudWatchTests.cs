@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Amazon.CloudWatch;
 using Amazon.CloudWatch.Model;
 using BELLATIA.EC2.Windows.CloudWatch;
@@ -226,6 +227,56 @@ namespace Agent.Tests
 
             Assert.False(new Engine(container, logger).Configure(configuration));
             Assert.Contains("WARN The data flow definition 'A,B,A' is not valid and will not be used", logger.Lines);
+        }
+
+        /// <summary>An input whose runs hold until released, and an output that is never reached.</summary>
+        public class HeldInput : ILogInputComponent
+        {
+            internal static int Runs;
+            internal static readonly ManualResetEvent Release = new ManualResetEvent(false);
+            public string Id { get; private set; }
+            public ComponentType Type { get { return ComponentType.Input; } }
+            public bool IsImpaired { get { return false; } }
+            public bool Configure(IComponentConfiguration configuration) { Id = configuration.Id; return true; }
+            public void GetLogData(IContext logContext) { Interlocked.Increment(ref Runs); Release.WaitOne(); }
+        }
+
+        public class UnusedOutput : ILogOutputComponent
+        {
+            public string Id { get; private set; }
+            public ComponentType Type { get { return ComponentType.Output; } }
+            public bool IsImpaired { get { return false; } }
+            public bool Configure(IComponentConfiguration configuration) { Id = configuration.Id; return true; }
+            public void SendLogData(IContext context, IEnumerable<ILogData> logData) { }
+        }
+
+        [Fact]
+        public void EngineStartedAgainWhileRunningDoesNotRunABusyFlowTwice()
+        {
+            var logger = new RecordingLogger();
+            var container = new UnityContainer();
+            container.RegisterInstance<IComponentResolver>(new ComponentResolver(logger, container));
+            var configuration = new EngineConfiguration(new[]
+            {
+                new ComponentConfiguration { Id = "In", FullName = typeof(HeldInput).AssemblyQualifiedName },
+                new ComponentConfiguration { Id = "Out", FullName = typeof(UnusedOutput).AssemblyQualifiedName }
+            }, new FlowDefinitions { Flows = new[] { "In,Out" } }) { PollInterval = TimeSpan.FromSeconds(5) };
+            var engine = new Engine(container, logger);
+            Assert.True(engine.Configure(configuration), engine.ConfigureDiagnosticMessage);
+            try
+            {
+                engine.Start();
+                Assert.True(SpinWait.SpinUntil(() => HeldInput.Runs == 1, 5000));
+                engine.Start();
+                // The next pass finds the flow still busy and skips it.
+                Thread.Sleep(6000);
+                Assert.Equal(1, HeldInput.Runs);
+            }
+            finally
+            {
+                engine.Stop();
+                HeldInput.Release.Set();
+            }
         }
     }
 }
